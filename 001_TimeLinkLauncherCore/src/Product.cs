@@ -1,0 +1,21 @@
+namespace TimeLinkLauncher.Core;
+
+public sealed record Product(
+    string Name,
+    string Display,
+    string Repo,          // "owner/name" on GitHub
+    int FirstMajor)
+{
+    public const string Server = "https://api.github.com";
+
+    public string Api => Server + "/repos/" + Repo;
+
+    public static readonly Product TimeLink = new("timeLink", "timeLink",
+                                                  "CydeVan/timeLink", 0);
+    /// <summary>
+    /// WHY: both products share one repository, so Name is what tells them apart.
+    /// </summary>
+    public static readonly Product Launcher = new("launcher", "timeLink Launcher",
+                                                  "CydeVan/timeLink",
+                                                  FirstMajor: 0);
+}

@@ -1,0 +1,7 @@
+using Avalonia;
+
+namespace TimeLinkLauncher;
+
+public sealed partial class App : Application
+{
+}

@@ -1,0 +1,72 @@
+using System.IO;
+using TimeLinkLauncher.Core;
+
+namespace TimeLinkLauncher.ViewModels;
+
+// One game file the picker found, with the check that says whether it is
+// the right one: supported, not the supported version, or unreadable.
+public sealed class GameFileViewModel : ViewModelBase
+{
+    readonly FilesStepViewModel step;
+    GameCheck? check;
+
+    public GameFileViewModel(FilesStepViewModel step, FoundGameFile file)
+    {
+        this.step = step;
+        File = file;
+    }
+
+    public FoundGameFile File { get; }
+
+    public string Name => File.Folders
+        ? Tr.F("{0} (romfs and exefs)", File.Name)
+        : File.Name;
+    /// <summary>
+    /// The fixed text marks a dropped file, and is translated only for display.
+    /// </summary>
+    public string Where => File.Where == "Dropped on the window"
+        ? Tr.T("Dropped on the window")
+        : ShownPath.Of(Path.GetDirectoryName(File.Path) ?? File.Path);
+    // Null for a drop: the sentence names the folder when there is one.
+    public string? WhereFull => File.Where == "Dropped on the window" ? null : File.Path;
+
+    // Set when the check of the file finishes; everything the card shows
+    // follows it.
+    public GameCheck? Check
+    {
+        get => check;
+        set
+        {
+            // Setting the same check again raises nothing.
+            if (!Set(ref check, value)) return;
+            RaiseAll([nameof(Checking), nameof(Ok), nameof(Old), nameof(Bad),
+                      nameof(ChipText), nameof(Dim), nameof(CanPick), nameof(Tip)]);
+        }
+    }
+
+    // Nothing said yet: the check is still reading the file, and the
+    // card says that rather than leaving the picker unexplained.
+    public bool Checking => check == null;
+    public bool Ok => check?.Status == GameCheckStatus.Ok;
+    public bool Old => check?.Status == GameCheckStatus.Old;
+    public bool Bad => check?.Status == GameCheckStatus.Bad;
+    public string ChipText => check?.Status switch
+    {
+        GameCheckStatus.Ok => Tr.T("Supported version"),
+        GameCheckStatus.Old => Tr.T("Not the supported version"),
+        GameCheckStatus.Bad => Tr.T("Can't be read"),
+        _ => Tr.T("Checking…"),
+    };
+    public string? Tip => check?.Text;
+    // A card that can't be used is dimmed rather than disabled, and says why.
+    public bool Dim => check is { } c && c.Status != GameCheckStatus.Ok;
+    public bool CanPick => !Dim;
+
+    public bool IsPicked
+    {
+        get => step.Picked == this;
+        // Refusing a pick raises IsPicked again so the control springs back to unpicked.
+        set { if (value && CanPick) step.Picked = this; else Raise(); }
+    }
+    public void PickedChanged() => Raise(nameof(IsPicked));
+}
