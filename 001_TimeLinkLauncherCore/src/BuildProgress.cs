@@ -105,7 +105,7 @@ public sealed class BuildProgress
         // Steps before the new one that never announced themselves are closed as Done, so a
         // skipped announcement still leaves the list consistent; Skipped steps keep their state.
         foreach (var s in stages.TakeWhile(s => !ReferenceEquals(s, next)))
-            if (s.State is StageState.None or StageState.Running)
+            if (s.State is StageState.Waiting or StageState.Running)
                 s.State = StageState.Done;
         current = next;
         next.State = StageState.Running;
@@ -204,7 +204,7 @@ public sealed class BuildProgress
         foreach (var s in stages)
             if (s.State != StageState.Skipped)
             {
-                if (s.Id == "shaders" && s.State == StageState.None)
+                if (s.Id == "shaders" && s.State == StageState.Waiting)
                 {
                     s.State = StageState.Skipped;
                     // ??= keeps a reason set earlier.

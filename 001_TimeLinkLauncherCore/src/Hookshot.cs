@@ -26,8 +26,8 @@ public static class HookshotSaves
             [Platform.Linux] = ["{data}/hookshot"],
             [Platform.Windows] = ["{home}/Games/Hookshot"],
         },
-        software: ["hookshot"],
-        files: []);
+        Processes: ["hookshot"],
+        Aliases: []);
 
     /// <summary>
     /// A ceiling on one file's size. Real saves are kilobytes; the limit is

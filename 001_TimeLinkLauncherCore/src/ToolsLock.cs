@@ -10,9 +10,9 @@ namespace TimeLinkLauncher.Core
         string Sha,
         long Size,
         string Dest,
-        string? From,
-        string? To,
-        string Url,
+        string? From = null,
+        string? To = null,
+        string Url = "",
         IReadOnlyList<string>? Mirrors = null
     )
     {
