@@ -29,7 +29,7 @@ public sealed class BuildLog
 
     /// <summary>Up to <paramref name="limit"/> of the newest lines at or above the severity of <paramref name="most"/>,
     /// holding <paramref name="search"/> (trimmed, ignoring case) when one is given, oldest first.</summary>
-    public IReadOnlyList<string> Tail(LogLevel most, string? search, int limit)
+    public IReadOnlyList<string> Tail(LogLevel most, string? search = null, int limit = 500)
     {
         var needle = string.IsNullOrWhiteSpace(search) ? null : search.Trim();
         var shown = new List<string>();

@@ -15,7 +15,6 @@ using System.Linq;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using TimeLinkLauncher.Controls;
-using TimeLinkLauncher.Interfaces;
 using TimeLinkLauncher.ViewModels;
 using TimeLinkLauncher.Views;
 

@@ -18,8 +18,6 @@ public interface IWindowHost
     void Close();
 }
 
-public enum JobKind { Build, Rebuild, Update }
-
 public interface IWizardPage
 {
     int Step { get; }

@@ -345,7 +345,7 @@ public sealed class HomeViewModel : ViewModelBase
         // A build already holding the newest version is updated in place rather than built a
         // second time.
         var existing = Service.Registry.Builds.FirstOrDefault(b => b.Version == version);
-        Main.StartWizard(existing != null ? JobKind.Update : JobKind.New, channel, version, existing, true);
+        Main.StartWizard(existing != null ? JobKind.Update : JobKind.Build, channel, version, existing, true);
     }
 
     #endregion

@@ -1,6 +1,6 @@
 using Avalonia.Platform.Storage;
 using TimeLinkLauncher.Core;
-using TimeLinkLauncher.Core.BuildSource;
+using static TimeLinkLauncher.Core.BuildSource;
 
 namespace TimeLinkLauncher.ViewModels;
 

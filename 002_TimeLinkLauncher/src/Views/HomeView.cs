@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using TimeLinkLauncher.Controls;
-using TimeLinkLauncher.Localization;
 using TimeLinkLauncher.ViewModels;
 
 namespace TimeLinkLauncher.Views;

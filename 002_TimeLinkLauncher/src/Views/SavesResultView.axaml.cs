@@ -17,17 +17,10 @@ namespace TimeLinkLauncher.Views {
     /// Code-behind only loads the XAML; all state (success/failure, texts, commands) comes from the
     /// bound SavesResultViewModel, so panels switch visibility rather than being rebuilt.
     /// </summary>
-    public sealed class SavesResultView : UserControl {
+    public sealed partial class SavesResultView : UserControl {
         public SavesResultView() {
             // Passing true loads the markup; skipping it leaves the view empty.
             InitializeComponent(true);
-        }
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.6.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true) {
-            if (loadXaml) {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -15,7 +15,6 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using TimeLinkLauncher.Controls;
-using TimeLinkLauncher.Services;
 using TimeLinkLauncher.ViewModels;
 
 namespace TimeLinkLauncher.Views;
