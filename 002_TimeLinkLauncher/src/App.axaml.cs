@@ -15,6 +15,7 @@ using System.Linq;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using TimeLinkLauncher.Controls;
+using Spinner = TimeLinkLauncher.Controls.Spinner;
 using TimeLinkLauncher.ViewModels;
 using TimeLinkLauncher.Views;
 
@@ -22,7 +23,7 @@ namespace TimeLinkLauncher;
 
 public sealed partial class App : Avalonia.Application
 {
-    private static readonly Uri ThemeBaseUri = new("avares://timeLinkLauncher/App.axaml");
+    private static readonly Uri ThemeBaseUri = new("avares://TimeLinkLauncher/App.axaml");
 
     /// <summary>
     /// Brushes are published as ThemeBrush1..ThemeBrushN in this order, so inserting or removing an
@@ -51,8 +52,24 @@ public sealed partial class App : Avalonia.Application
             return;
         }
 
+        if (Program.Start(args, ShowMainWindow) is { } code)
+        {
+            Environment.ExitCode = code;
+            return;
+        }
+
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+        Program.ReleaseLock();
     }
+
+    /// <summary>Brings the window forward when a second start asks for it.</summary>
+    private static void ShowMainWindow() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+        if ((Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow is not { } window) return;
+        window.Show();
+        if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
+        window.Activate();
+    });
 
     public override void Initialize()
     {
@@ -64,12 +81,15 @@ public sealed partial class App : Avalonia.Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var vm = new MainWindowViewModel();
+            var service = LauncherService.Open();
+            Core.Tr.Use(service.Settings.UiLanguageOr(SystemLanguage.Name()));
+            var start = Core.StartRequest.Parse(desktop.Args ?? []).ForShortcuts(service.Settings.ShortcutsOpenLauncher == true);
+            var vm = new MainViewModel(service, start);
             desktop.MainWindow = new MainWindow { DataContext = vm };
 
-            // The refresh is started without awaiting so the window shows at once; its exceptions
+            // The check is started without awaiting so the window shows at once; its exceptions
             // are not observed here.
-            _ = vm.RefreshAsync();
+            if (service.Settings.CheckUpdates) _ = vm.Home.CheckReleasesAsync();
         }
 
         base.OnFrameworkInitializationCompleted();

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using TimeLinkLauncher.Controls;
 using TimeLinkLauncher.Core;
 using TimeLinkLauncher.ViewModels;
 

@@ -70,7 +70,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
 
         var settings = job.Service.Settings;
         int workers = SettingsStepViewModel.BuildThreads(settings);
-        progress = new BuildProgress(download: true, shaders: settings.PrepareShaders, step: false, workers: workers);
+        progress = new BuildProgress(download: true, shaders: settings.PrepareShaders, update: false, threads: workers);
         clock = new BuildClock(workers);
         // The download stage ends before this page opens, so it is set to full at once. Overall
         // progress therefore starts past it, and the Download row is always shown as done.
@@ -166,7 +166,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         var job = Job;
         var settings = job.Service.Settings;
         var request = new BuildRequest(job.Picked.Source, job.InstallDir, settings.Language, job.Service.Work,
-            Workers: settings.BuildWorkers, MemoryGb: settings.MemoryGb, Shaders: settings.PrepareShaders,
+            Jobs: settings.BuildWorkers, MemoryGb: settings.MemoryGb, PrepareShaders: settings.PrepareShaders,
             Dlss: settings.Dlss, DlssLicense: settings.DlssLicense, Fsr: settings.Fsr, FsrLicense: job.Main.Linux ? settings.FsrLinuxNotice : settings.FsrLicense);
 
         MakeGameCommand command;
@@ -198,10 +198,11 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         {
             try
             {
-                int code = await new ToolRunner().RunAsync(command.FileName, command.Arguments,
-                    command.WorkingDirectory, line => Ui.Post(() => Line(line)), line => Ui.Post(() => ErrorLine(line)), cancel.Token);
+                int code = await MakeGameRun.RunAsync(command.StartInfo(),
+                    line => Ui.Post(() => Line(line)), line => Ui.Post(() => ErrorLine(line)), cancel.Token);
                 Ui.Post(() => Exited(code));
             }
+            catch (OperationCanceledException) { }
             catch (Exception e)
             {
                 Ui.Post(() => Fail(Tr.F("The build tools could not start: {0}", e.Message)));
@@ -274,7 +275,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                     row.Time = stageTime is { } t ? Durations.Clock(t) : "";
                     row.TimeFaint = "";
                     break;
-                case StageState.Active:
+                case StageState.Running:
                     row.State = "run";
                     // This is the share of the active stage already done. For example, Start 0.2,
                     // Weight 0.5 and Overall 0.45 give 0.5, shown as "50%". A stage with zero
@@ -308,7 +309,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
 
     public void Stop()
     {
-        // Cancel lets go at once and leaves no exit to hear (ToolRunner). Everything caught so far stays for the next try.
+        // Cancel lets go at once and leaves no exit to hear (MakeGameRun). Everything caught so far stays for the next try.
         running = false;
         ticker?.Stop();
         cancel.Cancel();

@@ -11,7 +11,7 @@ public interface IWindowHost
     /// <summary>
     /// Returns null when no folder is chosen; start sets the initial location.
     /// </summary>
-    Task<string?> PickFolderAsync(string title, string start);
+    Task<string?> PickFolderAsync(string title, string? start = null);
     Task CopyAsync(string text);
     void Open(string path);
     void Minimize();

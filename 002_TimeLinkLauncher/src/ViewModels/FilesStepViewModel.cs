@@ -31,7 +31,7 @@ public sealed partial class FilesStepViewModel : ViewModelBase, IWizardPage
             // "Checking this PC…" up.
             requirements = task.IsCompletedSuccessfully
                 ? task.Result
-                : new RequirementResult(RequirementStatus.Unknown, Tr.T("This PC could not be checked"), Tr.T("See the system requirements before building."));
+                : new RequirementResult(RequirementStatus.Gray, Tr.T("This PC could not be checked"), Tr.T("See the system requirements before building."));
             RaiseAll(nameof(RequirementsSummary), nameof(RequirementsDetail), nameof(RequirementsGreen), nameof(RequirementsYellow), nameof(RequirementsRed), nameof(RequirementsGray));
         }));
         // A caller passing false is expected to report an existing download through ShowToolsAt.
@@ -41,10 +41,10 @@ public sealed partial class FilesStepViewModel : ViewModelBase, IWizardPage
 
     public string RequirementsSummary => requirements.Summary;
     public string RequirementsDetail => requirements.Detail;
-    public bool RequirementsGray => requirements.Status == RequirementStatus.Unknown;
-    public bool RequirementsGreen => requirements.Status == RequirementStatus.Good;
-    public bool RequirementsYellow => requirements.Status == RequirementStatus.Warning;
-    public bool RequirementsRed => requirements.Status == RequirementStatus.Problem;
+    public bool RequirementsGray => requirements.Status == RequirementStatus.Gray;
+    public bool RequirementsGreen => requirements.Status == RequirementStatus.Green;
+    public bool RequirementsYellow => requirements.Status == RequirementStatus.Yellow;
+    public bool RequirementsRed => requirements.Status == RequirementStatus.Red;
     public Command RequirementsCommand { get; }
 
     public BuildJob Job { get; }
@@ -63,7 +63,7 @@ public sealed partial class FilesStepViewModel : ViewModelBase, IWizardPage
 
     private readonly System.Diagnostics.Stopwatch toolsClock = new(); // for the seconds left
     private bool checking; // one verification pass at a time
-    private RequirementResult requirements = new(RequirementStatus.Unknown, Tr.T("Checking this PC…"), Tr.T("Checking OS, memory, storage and Vulkan support."));
+    private RequirementResult requirements = new(RequirementStatus.Gray, Tr.T("Checking this PC…"), Tr.T("Checking OS, memory, storage and Vulkan support."));
 
     #region the tools
 
@@ -153,6 +153,9 @@ public sealed partial class FilesStepViewModel : ViewModelBase, IWizardPage
     }
 
     private partial Task<Toolchain> DownloadToolsAsync(Action<ToolsDownloadProgress> progress, CancellationToken token);
+
+    private partial Task<Toolchain> DownloadToolsAsync(Action<ToolsDownloadProgress> progress, CancellationToken token) =>
+        ToolsSource.EnsureAsync(Service.Tools, Service.Releases, Job.Version, progress, token);
 
     private void Progress(ToolsDownloadProgress p)
     {

@@ -47,19 +47,19 @@ public sealed class GameFileViewModel : ViewModelBase
     // Nothing said yet: the check is still reading the file, and the
     // card says that rather than leaving the picker unexplained.
     public bool Checking => check == null;
-    public bool Ok => check?.Status == GameCheckStatus.Ok;
-    public bool Old => check?.Status == GameCheckStatus.Old;
-    public bool Bad => check?.Status == GameCheckStatus.Bad;
+    public bool Ok => check?.Status == GameCheckStatus.Supported;
+    public bool Old => check?.Status == GameCheckStatus.OtherVersion;
+    public bool Bad => check?.Status == GameCheckStatus.Unreadable;
     public string ChipText => check?.Status switch
     {
-        GameCheckStatus.Ok => Tr.T("Supported version"),
-        GameCheckStatus.Old => Tr.T("Not the supported version"),
-        GameCheckStatus.Bad => Tr.T("Can't be read"),
+        GameCheckStatus.Supported => Tr.T("Supported version"),
+        GameCheckStatus.OtherVersion => Tr.T("Not the supported version"),
+        GameCheckStatus.Unreadable => Tr.T("Can't be read"),
         _ => Tr.T("Checking…"),
     };
     public string? Tip => check?.Text;
     // A card that can't be used is dimmed rather than disabled, and says why.
-    public bool Dim => check is { } c && c.Status != GameCheckStatus.Ok;
+    public bool Dim => check is { } c && c.Status != GameCheckStatus.Supported;
     public bool CanPick => !Dim;
 
     public bool IsPicked

@@ -138,10 +138,9 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
                 files = HookshotSettings.FilesIn(sourceFolder);
                 if (Target is not null)
                 {
-                    // A dry run with languageToo set, so the preview lists the language change
-                    // even though the real import leaves it out.
+                    // A dry run, so the preview lists the files and the language change.
                     preview = HookshotSettings.Import(sourceFolder, Target.Folder,
-                        Main.Service.SaveEnv.BackupRoot, write: false, languageToo: true,
+                        Main.Service.SaveEnv.BackupRoot, overwrite: true, dryRun: true,
                         optionsFile: Main.Service.OptionsFileOf(Target.Folder));
                 }
             }
@@ -168,10 +167,10 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
             // Read before the import, since the value is derived from the preview, which the
             // import does not change.
             var change = LanguageChange;
-            // languageToo is false here; the launcher setting is changed below instead, and only
-            // when the copied language matches the preview.
+            // The launcher setting is changed below too, only when the copied language matches
+            // the preview.
             var copied = HookshotSettings.Import(sourceFolder, Target.Folder,
-                Main.Service.SaveEnv.BackupRoot, write: true, languageToo: false,
+                Main.Service.SaveEnv.BackupRoot, overwrite: true,
                 optionsFile: Main.Service.OptionsFileOf(Target.Folder));
             // The launcher's language follows the one that was imported.
             if (change is not null && copied.Language == change)

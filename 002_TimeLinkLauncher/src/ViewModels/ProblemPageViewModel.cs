@@ -16,7 +16,7 @@ public sealed class ProblemPageViewModel : ViewModelBase
         Problem = problem;
         Crashed = crashed;
         // Only a fix that opens a link is offered; other kinds of fix are not shown here.
-        Fix = problem.Fixes.FirstOrDefault(f => f.Kind == FixKind.OpenLink);
+        Fix = problem.Fixes.FirstOrDefault(f => f.Kind == FixKind.DriverPage);
 
         // The button is enabled only when that fix has a link; without a window host the click
         // does nothing.

@@ -49,7 +49,7 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
     }
 
     public string LogButton => showLog ? Tr.T("Hide details") : Tr.T("Show details");
-    public string LogTail => string.Join("\n", build.Log.Tail(LogLevel.Raw));
+    public string LogTail => string.Join("\n", build.Log.Tail(LogLevel.Trace));
 
     public ProblemViewModel(BuildStepViewModel build, string why, string stage, int percent)
     {
@@ -61,7 +61,7 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
         // Only these three fixes can be carried out from this page; any other fix the problem
         // lists is not offered.
         Offer = Problem.Fixes.FirstOrDefault(f => f.Kind
-            is FixKind.KeepFiles or FixKind.PluggedIn or FixKind.Memory);
+            is FixKind.PickOtherFiles or FixKind.ChooseOtherFolder or FixKind.LowerBuildMemory);
 
         ToggleLogCommand = new Command(() => ShowLog = !ShowLog);
         // The copy runs without being awaited, so the command returns at once.
@@ -85,15 +85,15 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
         var job = build.Job;
         switch (Offer?.Kind)
         {
-            case FixKind.KeepFiles:
+            case FixKind.PickOtherFiles:
                 // Files opens with keep on.
-                job.Main.Navigate(job.Files ?? new FilesStepViewModel(job, keepFiles: true));
+                job.Main.Navigate(job.Files ?? new FilesStepViewModel(job, tools: true));
                 break;
-            case FixKind.PluggedIn:
+            case FixKind.ChooseOtherFolder:
                 job.Main.Navigate(job.Settings ?? new SettingsStepViewModel(job));
                 break;
             // Settings with the advanced part open.
-            case FixKind.Memory:
+            case FixKind.LowerBuildMemory:
                 // An existing settings page is reused, so the values already entered survive the
                 // trip back.
                 var s = job.Settings ?? new SettingsStepViewModel(job);

@@ -80,7 +80,7 @@ public sealed class SavesViewModel : ViewModelBase
     }
 }
 
-public sealed record SaveSide(string Name, string Where, IReadOnlyList<SaveSlot> Slots, string Path, bool Emulator);
+public sealed record SaveSide(string Name, string Where, IReadOnlyList<SaveSlot> Slots, string? Path = null, bool Emulator = false);
 
 /// <summary>One save move: where it writes, and what the confirm screen shows about it.</summary>
 public sealed class SaveOp

@@ -125,7 +125,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
         // chooses for timeLink in the shared list, so the two directions may resolve to different
         // folders.
         var dir = Op.Mode == SaveMode.Import ? Saves.ImportTarget(Page.Env) : Saves.Pick(Saves.Shared(Page.Env).Profiles, "timeLink", null).Path;
-        return new SaveSide("timeLink", dir, Saves.Describe(dir), dir, detectable: false);
+        return new SaveSide("timeLink", dir, Saves.Describe(dir), dir, Emulator: false);
     }
 
     /// <summary>Fills both sides from what is on disk now, and checks it for anything that would stop the copy.</summary>
@@ -142,13 +142,13 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             var profile = Saves.Pick(profiles, Op.OtherName, Op.Profile);
             other = new SaveSide(Op.OtherName,
                 profile.Path + (profiles.Count > 1 ? Tr.F(" (profile {0}…)", profile.Id[..System.Math.Min(8, profile.Id.Length)]) : ""),
-                Saves.Describe(profile.Path), profile.Path, detectable: true);
+                Saves.Describe(profile.Path), profile.Path, Emulator: true);
         }
         catch (SaveFailure e)
         {
             Problem = e.Message;
             // Built without a usable path, which keeps Run disabled through the command's check.
-            other = new SaveSide(Op.OtherName, Op.Folder ?? "", [], detectable: true);
+            other = new SaveSide(Op.OtherName, Op.Folder ?? "", [], Emulator: true);
         }
 
         SaveSide ours;
@@ -158,7 +158,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             Problem = e.Message;
             // Fallback location shown only for display; it carries no path to copy, so it too
             // keeps Run disabled.
-            ours = new SaveSide("timeLink", System.IO.Path.Combine(Page.Env.TimeLinkUser, "save"), [], detectable: false);
+            ours = new SaveSide("timeLink", System.IO.Path.Combine(Page.Env.TimeLinkUser, "save"), [], Emulator: false);
         }
 
         (From, To) = Op.Mode == SaveMode.Import ? (other, ours) : (ours, other);

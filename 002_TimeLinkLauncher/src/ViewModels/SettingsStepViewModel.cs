@@ -35,7 +35,7 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
         LanguageChoices = Languages.All.Select(l => new LanguageChoice(l.Code, Tr.T(l.Name))).ToList();
         // Going back reuses the files step if one exists, so its state survives. Otherwise it
         // builds a new one in resume mode.
-        BackCommand = new Command(() => Main.Navigate(job.Files ?? new FilesStepViewModel(job, resume: true)));
+        BackCommand = new Command(() => Main.Navigate(job.Files ?? new FilesStepViewModel(job, tools: true)));
         // Start stays disabled while the disk is short. The Free setter calls Changed so this
         // check runs again after each measure.
         StartCommand = new Command(Start, () => !Short);
@@ -296,7 +296,7 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
     public bool ShowEstimate => !Short;
     public string SpaceWarning => Tr.F("{0} is too full for the build. Change the game folder.", Drive);
     public string Estimate => Tr.F(s.PrepareShaders ? "{0} on this PC, shaders included" : "{0} on this PC",
-        Durations.About(BuildForecast.Total(resume: true, includesShaders: s.PrepareShaders, BuildThreads(s))));
+        Durations.About(BuildForecast.Total(download: false, shaders: s.PrepareShaders, BuildThreads(s))));
 
     public static int BuildThreads(LauncherSettings settings) =>
         settings.BuildWorkers is { } w && w > 0 ? Math.Min(w, SystemInfo.Threads()) : SystemInfo.Threads();
@@ -329,6 +329,6 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
         }
         Save();
         // Settings are saved before the build step starts, so it reads the current choices.
-        Main.Navigate(new BuildStepViewModel(Job, resume: true));
+        Main.Navigate(new BuildStepViewModel(Job, start: true));
     }
 }

@@ -60,7 +60,7 @@ public sealed class SettingsViewModel : ViewModelBase
         // The first entry has no code and stands for the system language; Language falls back to
         // it for any code not in the list.
         Languages = [.. new[] { new UiLanguageChoice(null, Tr.T("System language")) }
-            .Concat(Tr.All.Select(l => new UiLanguageChoice(l.Code, l.Name)))];
+            .Concat(Tr.All.Select(l => new UiLanguageChoice(l.Code, l.Native)))];
         MeasureWork();
     }
 

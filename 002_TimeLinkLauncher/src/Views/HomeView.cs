@@ -7,17 +7,13 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using TimeLinkLauncher.Controls;
+using Spinner = TimeLinkLauncher.Controls.Spinner;
 using TimeLinkLauncher.ViewModels;
 
 namespace TimeLinkLauncher.Views;
 
 public sealed partial class HomeView : UserControl
 {
-    public HomeView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private partial class XamlClosure_6
     {
         // Row template for one installed version.
