@@ -15,6 +15,7 @@ using System.Linq;
 using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using TimeLinkLauncher.Controls;
+using TimeLinkLauncher.Interfaces;
 using Spinner = TimeLinkLauncher.Controls.Spinner;
 using TimeLinkLauncher.ViewModels;
 using TimeLinkLauncher.Views;
