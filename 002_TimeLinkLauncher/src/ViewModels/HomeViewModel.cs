@@ -171,6 +171,14 @@ public sealed class HomeViewModel : ViewModelBase
         OfferHookshot();
         OfferNx2navi();
         Refresh();
+
+        // A launch opens on its folder's row; a play starts the game at once, its folder's or
+        // else the default one.
+        var named = start.Folder is { } f ? Builds.FirstOrDefault(b => BuildRegistry.SameFolder(b.Entry.Folder, f)) : Default;
+        if (start.Problem == null && named != null && start.Kind != StartKind.Window)
+        {
+            if (start.Kind == StartKind.Play) Play(named); else Select(named);
+        }
     }
 
     /// <summary>Rebuilds the rows from state. Keeps the selected one selected.</summary>

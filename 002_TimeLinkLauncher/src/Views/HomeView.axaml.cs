@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using TimeLinkLauncher.ViewModels;
 
 namespace TimeLinkLauncher.Views
 {
@@ -11,6 +13,8 @@ namespace TimeLinkLauncher.Views
         {
             // Loads the XAML layout; controls exist only after this call.
             InitializeComponent();
+            // Each build row comes from the code-built row template.
+            Rows.ItemTemplate = new FuncDataTemplate<BuildItemViewModel>((_, _) => (Control)XamlClosure_6.Build_1(null!));
         }
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class HomeView : UserControl
             row.BindClass("selected", new Binding("IsSelected"), null);
             row.Background = Brushes.Transparent;
             SetResource(row, Border.BorderBrushProperty, "GlassLine");
-            BindPath(row, Border.BorderThicknessProperty, "RowBorderThickness");
+            BindPath(row, Border.BorderThicknessProperty, "Separator");
 
             // A Panel stacks its children in the same cell, so the selection marker is drawn under
             // the grid along the left edge without taking layout space.
@@ -82,7 +82,7 @@ public sealed partial class HomeView : UserControl
             ring.Height = 14;
             SetResource(ring, Shape.StrokeProperty, "InkFaint");
             ring.StrokeThickness = 1.5;
-            BindPath(ring, Visual.IsVisibleProperty, "IsNotDefault");
+            BindPath(ring, Visual.IsVisibleProperty, "ShowRing");
 
             var info = new StackPanel();
             header.Children.Add(info);
@@ -91,23 +91,23 @@ public sealed partial class HomeView : UserControl
 
             var title = new TextBlock();
             info.Children.Add(title);
-            BindPath(title, TextBlock.TextProperty, "Title");
+            BindPath(title, TextBlock.TextProperty, "Version");
             title.FontWeight = FontWeight.SemiBold;
             title.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var subtitle = new TextBlock();
             info.Children.Add(subtitle);
             subtitle.Classes.Add("faint");
-            BindPath(subtitle, TextBlock.TextProperty, "Subtitle");
+            BindPath(subtitle, TextBlock.TextProperty, "Meta");
             // Hidden when there is no subtitle so an empty line does not add height to the row.
-            BindPath(subtitle, Visual.IsVisibleProperty, "HasSubtitle");
+            BindPath(subtitle, Visual.IsVisibleProperty, "ShowMeta");
             subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var busy = new StackPanel();
             info.Children.Add(busy);
             busy.Orientation = Orientation.Horizontal;
             busy.Spacing = 6;
-            BindPath(busy, Visual.IsVisibleProperty, "IsBusy");
+            BindPath(busy, Visual.IsVisibleProperty, "IsDeleting");
 
             var spinner = new Spinner();
             busy.Children.Add(spinner);
@@ -118,13 +118,13 @@ public sealed partial class HomeView : UserControl
             var busyText = new TextBlock();
             busy.Children.Add(busyText);
             busyText.Classes.Add("faint");
-            BindPath(busyText, TextBlock.TextProperty, "BusyText");
+            BindPath(busyText, TextBlock.TextProperty, "DeletingText");
 
             var update = new StackPanel();
             info.Children.Add(update);
             update.Orientation = Orientation.Horizontal;
             update.Spacing = 4;
-            BindPath(update, Visual.IsVisibleProperty, "HasUpdate");
+            BindPath(update, Visual.IsVisibleProperty, "ShowUpdateLine");
 
             var updateIcon = new Icon();
             update.Children.Add(updateIcon);
@@ -139,7 +139,7 @@ public sealed partial class HomeView : UserControl
             updateText.FontSize = 12;
             updateText.FontWeight = FontWeight.Medium;
             SetResource(updateText, TextBlock.ForegroundProperty, "BrandInk");
-            BindPath(updateText, TextBlock.TextProperty, "UpdateText");
+            BindPath(updateText, TextBlock.TextProperty, "UpdateLine");
 
             var tags = new StackPanel();
             header.Children.Add(tags);
@@ -163,12 +163,12 @@ public sealed partial class HomeView : UserControl
             channelTag.Classes.Add("tag");
             // Both channel classes may be bound at once; which one wins if both are true depends
             // on style order, not on this code.
-            channelTag.BindClass("rc", new Binding("IsReleaseCandidate"), null);
+            channelTag.BindClass("rc", new Binding("IsCandidate"), null);
             channelTag.BindClass("nightly", new Binding("IsNightly"), null);
 
             var channelText = new TextBlock();
             channelTag.Child = channelText;
-            BindPath(channelText, TextBlock.TextProperty, "ChannelLabel");
+            BindPath(channelText, TextBlock.TextProperty, "Channel");
 
             // Update button beside the header.
             var updateButton = new Button();
@@ -182,7 +182,7 @@ public sealed partial class HomeView : UserControl
             // 16-pixel inset.
             updateButton.Margin = new Thickness(0, 0, 14, 0);
             BindPath(updateButton, Button.CommandProperty, "UpdateCommand");
-            BindPath(updateButton, Visual.IsVisibleProperty, "CanUpdate");
+            BindPath(updateButton, Visual.IsVisibleProperty, "HasUpdate");
             updateButton.VerticalAlignment = VerticalAlignment.Center;
 
             var updateContent = new StackPanel();
@@ -211,7 +211,7 @@ public sealed partial class HomeView : UserControl
             // A left inset of 50 lines the details up past the badge: 16 header margin + 20 badge
             // column + 14 column spacing = 50.
             details.Margin = new Thickness(50, 0, 12, 12);
-            BindPath(details, Visual.IsVisibleProperty, "IsExpanded");
+            BindPath(details, Visual.IsVisibleProperty, "ShowActions");
 
             var defaultHint = new StackPanel();
             details.Children.Add(defaultHint);
@@ -219,7 +219,7 @@ public sealed partial class HomeView : UserControl
             defaultHint.Spacing = 6;
             // The hint and the default actions sit in the same column 0; the view model is
             // expected to show at most one of them, otherwise they overlap.
-            BindPath(defaultHint, Visual.IsVisibleProperty, "ShowDefaultHint");
+            BindPath(defaultHint, Visual.IsVisibleProperty, "ShowDefaultNote");
             defaultHint.Margin = new Thickness(4, 0, 0, 0);
 
             var hintStar = new Icon();
@@ -240,7 +240,7 @@ public sealed partial class HomeView : UserControl
             details.Children.Add(defaultActions);
             defaultActions.Orientation = Orientation.Horizontal;
             defaultActions.Spacing = 8;
-            BindPath(defaultActions, Visual.IsVisibleProperty, "ShowDefaultActions");
+            BindPath(defaultActions, Visual.IsVisibleProperty, "ShowOtherActions");
 
             // Play and Set as default are only offered through this panel, so they appear only
             // when ShowDefaultActions is true.
@@ -261,7 +261,7 @@ public sealed partial class HomeView : UserControl
             var folderButton = new Button();
             tools.Children.Add(folderButton);
             folderButton.Classes.Add("icon");
-            BindPath(folderButton, Button.CommandProperty, "OpenFolderCommand");
+            BindPath(folderButton, Button.CommandProperty, "FolderCommand");
             SetText(folderButton, ToolTip.TipProperty, "Open folder", serviceProvider);
             // Icon-only buttons rely on their tooltips for a readable name.
             folderButton.Content = new Icon { Kind = "folder" };
