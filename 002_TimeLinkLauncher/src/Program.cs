@@ -42,6 +42,17 @@ public static class Program
             if (SelfUpdate.Recover(file) is { } told) Console.WriteLine(told);
         }
 
+        // Windows: the installer's two jobs, each through the current user's registry and links.
+        if (OperatingSystem.IsWindows() && (args.Contains("--install") || args.Contains("--uninstall")))
+        {
+            var at = InstallPlaces.Of();
+            if (args.Contains("--install"))
+                Console.WriteLine(Installer.Install(Environment.ProcessPath!, SelfUpdate.OwnTag(), at, new WindowsUserRegistry(), new WindowsShortcutMaker()));
+            else
+                Console.WriteLine(Installer.Uninstall(at, new WindowsUserRegistry(), new WindowsShortcutMaker(), deleteData: false, [], Environment.ProcessPath));
+            return 0;
+        }
+
         Home = LauncherHome.Resolve(platform, layout: Layout);
         held = InstanceLock.TryAcquire(Home.Root, platform);
         if (held is null)
