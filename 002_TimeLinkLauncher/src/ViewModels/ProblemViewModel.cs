@@ -34,6 +34,8 @@ public sealed class ProblemViewModel : ViewModelBase, IWizardPage
     public bool Unknown => !Known;
 
     public bool Memory => Unknown && Why.Contains("memory", StringComparison.OrdinalIgnoreCase);
+    /// <summary>Below the smallest memory choice (4 GB) there is nothing lower to set.</summary>
+    public bool CanLowerMemory => build.Job.Service.Settings.MemoryGb is null or > 4;
 
     public string Head => Known ? Tr.T(Problem.Headline) : Tr.T("make_game.py stopped");
     public string Said => Tr.F("Building {0} stopped in {1}, {2}% of the way through. It said: {3}",

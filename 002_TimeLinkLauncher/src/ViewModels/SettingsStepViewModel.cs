@@ -137,7 +137,7 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
 
     public bool DlssAccepted => s.Dlss;
     public string DlssLine => s.Dlss ? "" : s.DlssLicense ? Tr.T("Licence accepted earlier.") : Tr.T("Shows NVIDIA's licence first.");
-    public bool FsrAccepted => s.Fsr && Windows;
+    public bool FsrAccepted => Fsr && Windows;
     public string FsrLine => Linux
         ? FsrBuildable
             ? Fsr ? Tr.T("Put amd_fidelityfx_upscaler_vk.so beside the game.") : Tr.T("Needs your own Vulkan FSR 4 library.")

@@ -61,9 +61,9 @@ public sealed partial class BuildStepView : UserControl
         };
     }
 
-    // Showing this step's log puts its scrollback into Lines, and
+    // Showing this step's log puts its scrollback into LogText, and
     // every line that was already written arrives in one go. The
-    // view is already up - it was just hidden - so the Lines binding
+    // view is already up - it was just hidden - so the LogText binding
     // repaints, the extent grows, and the ScrollChanged handler above
     // may read that as the user having scrolled and stop the follow.
     // FollowLater waits for the layout to catch up and scrolls there,

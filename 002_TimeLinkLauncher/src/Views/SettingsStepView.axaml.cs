@@ -140,7 +140,7 @@ public sealed partial class SettingsStepView : UserControl
         });
 
         // Cards get the "on" or "short" class to change border and background. "short" is bound to
-        // IsSpaceShort on the install card.
+        // Short on the install card.
         Styles.Add(new Style(x => x.OfType<Border>().Class("card").Class("on"))
         {
             Setters =
@@ -175,7 +175,7 @@ public sealed partial class SettingsStepView : UserControl
             },
         });
 
-        // The chevron turns 180 degrees while "open" is set. That class follows ShowAdvanced, so
+        // The chevron turns 180 degrees while "open" is set. That class follows AdvancedOpen, so
         // the arrow flips when the advanced section expands.
         Styles.Add(new Style(x => x.OfType<Icon>().Class("chev").Class("open"))
         {
@@ -189,7 +189,7 @@ public sealed partial class SettingsStepView : UserControl
     private Grid BuildFooter()
     {
         // timeNote and spaceWarning both sit in column 0 of the footer and overlap. Only their
-        // bindings to ShowTimeNote and IsSpaceShort keep them from showing over each other.
+        // bindings to ShowEstimate and Short keep them from showing over each other.
         var timeNote = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -197,10 +197,10 @@ public sealed partial class SettingsStepView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         timeNote.Children.Add(MakeIcon("clock", 15, "InkFaintText"));
-        var note = BoundText("TimeNote", "note");
+        var note = BoundText("Estimate", "note");
         note.VerticalAlignment = VerticalAlignment.Center;
         timeNote.Children.Add(note);
-        Bound(timeNote, Visual.IsVisibleProperty, "ShowTimeNote");
+        Bound(timeNote, Visual.IsVisibleProperty, "ShowEstimate");
 
         var spaceWarning = new StackPanel
         {
@@ -217,7 +217,7 @@ public sealed partial class SettingsStepView : UserControl
         };
         warningText.SetValue(TextBlock.ForegroundProperty, Resource("Bad"));
         spaceWarning.Children.Add(Bound(warningText, TextBlock.TextProperty, "SpaceWarning"));
-        Bound(spaceWarning, Visual.IsVisibleProperty, "IsSpaceShort");
+        Bound(spaceWarning, Visual.IsVisibleProperty, "Short");
 
         var back = Tr(new Button(), ContentControl.ContentProperty, "Back");
         Bound(back, Button.CommandProperty, "BackCommand");
@@ -230,7 +230,7 @@ public sealed partial class SettingsStepView : UserControl
 
         var primaryContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         primaryContent.Children.Add(primaryIcons);
-        primaryContent.Children.Add(BoundText("PrimaryText"));
+        primaryContent.Children.Add(BoundText("StartText"));
 
         var primary = new Button { Classes = { "primary" }, Content = primaryContent };
         Bound(primary, Button.CommandProperty, "StartCommand");
@@ -290,14 +290,14 @@ public sealed partial class SettingsStepView : UserControl
         content.Children.Add(Card(TwoColumns(
             SettingRow(
                 RowText(Translated("Language", "rtitle"), Translated("The game's text.", "rdesc")),
-                Dropdown("Languages", "SelectedLanguage", new FuncDataTemplate<LanguageChoice>((_, _) => BuildLanguageItem()))),
+                Dropdown("LanguageChoices", "Language", new FuncDataTemplate<LanguageChoice>((_, _) => BuildLanguageItem()))),
             SettingRow(
-                RowText(Translated("Prepare shaders now", "rtitle"), BoundText("ShadersText", "rdesc")),
-                Switch("PrepareShaders")))));
+                RowText(Translated("Prepare shaders now", "rtitle"), BoundText("PrepareDesc", "rdesc")),
+                Switch("Prepare")))));
 
         content.Children.Add(Translated("STARTING THE GAME", "glabel"));
         content.Children.Add(Card(SettingRow(
-            RowText(Translated("Shortcuts open the launcher", "rtitle"), BoundText("ShortcutsText", "rdesc")),
+            RowText(Translated("Shortcuts open the launcher", "rtitle"), BoundText("ShortcutsDesc", "rdesc")),
             Switch("ShortcutsOpenLauncher"))));
 
         var advanced = Card(BuildAdvancedSection());
@@ -317,7 +317,7 @@ public sealed partial class SettingsStepView : UserControl
     }
 
     /// <summary>
-    /// The whole saves section, label included, is hidden when HasSaves is false. The chip always
+    /// The whole saves section, label included, is hidden when ShowSharedSaves is false. The chip always
     /// reads "Shared" and is not bound.
     /// </summary>
     private StackPanel BuildSavesSection()
@@ -345,39 +345,39 @@ public sealed partial class SettingsStepView : UserControl
         var section = new StackPanel();
         section.Children.Add(label);
         section.Children.Add(Card(SettingRow(
-            RowText(Translated("Your saves come along", "rtitle"), BoundText("SavesText", "rdesc")),
+            RowText(Translated("Your saves come along", "rtitle"), BoundText("SharedDesc", "rdesc")),
             shared)));
         // Bound returns its target, so the section comes back with the visibility binding already
         // set.
-        return Bound(section, Visual.IsVisibleProperty, "HasSaves");
+        return Bound(section, Visual.IsVisibleProperty, "ShowSharedSaves");
     }
 
     /// <summary>
     /// Both upscaler rows use the same layout. Only the FSR switch is also enabled or disabled by
-    /// CanUseFsr, while the DLSS switch is always enabled.
+    /// FsrBuildable, while the DLSS switch is always enabled.
     /// </summary>
     private StackPanel BuildUpscalingSection()
     {
-        var fsrSwitch = Switch("UseFsr");
-        Bound(fsrSwitch, InputElement.IsEnabledProperty, "CanUseFsr");
+        var fsrSwitch = Switch("Fsr");
+        Bound(fsrSwitch, InputElement.IsEnabledProperty, "FsrBuildable");
 
         var rows = new StackPanel();
         rows.Children.Add(UpscalerRow(
             "NVIDIA DLSS",
-            "IsNvidiaGpu",
+            "DlssYourGpu",
             "For GeForce RTX cards. ",
-            "DlssLicenceAccepted",
+            "DlssAccepted",
             "NVIDIA's licence accepted",
-            "DlssLicenceNote",
-            Switch("UseDlss")));
+            "DlssLine",
+            Switch("Dlss")));
         rows.Children.Add(new Border { Classes = { "divider" } });
         rows.Children.Add(UpscalerRow(
             "AMD FSR 4",
-            "IsAmdGpu",
+            "FsrYourGpu",
             "For Radeon RX 6000 and newer, fastest on RX 9000. ",
-            "FsrLicenceAccepted",
+            "FsrAccepted",
             "AMD's licence accepted",
-            "FsrLicenceNote",
+            "FsrLine",
             fsrSwitch));
 
         var section = new StackPanel();
@@ -430,20 +430,20 @@ public sealed partial class SettingsStepView : UserControl
 
     private StackPanel BuildInstallSection()
     {
-        var path = PathText("GameFolder", "GameFolderTip");
+        var path = PathText("InstallDir", "InstallDirFull");
         path.Margin = new Thickness(0, 2, 0, 0);
 
-        // Two bars share this spot. The usage bar shows DiskUsage while space is enough. The other
+        // Two bars share this spot. The usage bar shows MeterFraction while space is enough. The other
         // is pinned at Value 1 in the Bad brush and shows only when space is short, so a shortfall
         // always reads as a full red bar.
         var usage = new Bar { Width = 120, VerticalAlignment = VerticalAlignment.Center };
-        Bound(usage, Bar.ValueProperty, "DiskUsage");
+        Bound(usage, Bar.ValueProperty, "MeterFraction");
         usage.SetValue(Bar.FillProperty, Resource("Go"));
-        Bound(usage, Visual.IsVisibleProperty, "!IsSpaceShort");
+        Bound(usage, Visual.IsVisibleProperty, "!Short");
 
         var full = new Bar { Width = 120, Value = 1, VerticalAlignment = VerticalAlignment.Center };
         full.SetValue(Bar.FillProperty, Resource("Bad"));
-        Bound(full, Visual.IsVisibleProperty, "IsSpaceShort");
+        Bound(full, Visual.IsVisibleProperty, "Short");
 
         var spaceInfo = new StackPanel
         {
@@ -451,12 +451,12 @@ public sealed partial class SettingsStepView : UserControl
             Spacing = 6,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        spaceInfo.Children.Add(Bound(MakeIcon("alert", 14, "Bad"), Visual.IsVisibleProperty, "IsSpaceShort"));
+        spaceInfo.Children.Add(Bound(MakeIcon("alert", 14, "Bad"), Visual.IsVisibleProperty, "Short"));
         var spaceText = new TextBlock { FontSize = 12, Classes = { "tnum" } };
         spaceText.SetValue(TextBlock.ForegroundProperty, Resource("InkSoft"));
-        // The "bad" class follows IsSpaceShort, so the text restyles without a second TextBlock.
-        spaceText.BindClass("bad", new Binding("IsSpaceShort"), null);
-        spaceInfo.Children.Add(Bound(spaceText, TextBlock.TextProperty, "SpaceText"));
+        // The "bad" class follows Short, so the text restyles without a second TextBlock.
+        spaceText.BindClass("bad", new Binding("Short"), null);
+        spaceInfo.Children.Add(Bound(spaceText, TextBlock.TextProperty, "MeterText"));
 
         var space = new StackPanel
         {
@@ -471,11 +471,11 @@ public sealed partial class SettingsStepView : UserControl
         var rows = new StackPanel();
         rows.Children.Add(SettingRow(
             RowText(Translated("Game folder", "rtitle"), path),
-            ChangeButton("ChangeGameFolderCommand")));
+            ChangeButton("ChangeInstallCommand")));
         rows.Children.Add(space);
 
         var card = Card(rows);
-        card.BindClass("short", new Binding("IsSpaceShort"), null);
+        card.BindClass("short", new Binding("Short"), null);
 
         var section = new StackPanel();
         section.Children.Add(Translated("INSTALL", "glabel"));
@@ -485,13 +485,13 @@ public sealed partial class SettingsStepView : UserControl
 
     private StackPanel BuildAdvancedSection()
     {
-        var summary = BoundText("AdvancedSummary", "rdesc");
+        var summary = BoundText("AdvancedDesc", "rdesc");
         summary.TextWrapping = TextWrapping.NoWrap;
         summary.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var chevron = new Icon { Classes = { "chev" } };
         Grid.SetColumn(chevron, 1);
-        chevron.BindClass("open", new Binding("ShowAdvanced"), null);
+        chevron.BindClass("open", new Binding("AdvancedOpen"), null);
         chevron.Kind = "chevron";
         chevron.Width = 18;
         chevron.Height = 18;
@@ -510,7 +510,7 @@ public sealed partial class SettingsStepView : UserControl
         toggleContent.Children.Add(chevron);
 
         var toggle = new Button { Classes = { "row" }, Content = toggleContent };
-        Bound(toggle, Button.CommandProperty, "ToggleAdvancedCommand");
+        Bound(toggle, Button.CommandProperty, "AdvancedCommand");
 
         // This text starts with a comma because it continues the build path shown just before it
         // in the same WrapPanel.
@@ -518,7 +518,7 @@ public sealed partial class SettingsStepView : UserControl
         sizeNote.TextWrapping = TextWrapping.NoWrap;
         sizeNote.VerticalAlignment = VerticalAlignment.Center;
 
-        var buildPath = PathText("BuildFolder", "BuildFolderTip");
+        var buildPath = PathText("Work", "WorkFull");
         buildPath.VerticalAlignment = VerticalAlignment.Center;
 
         var buildFiles = new WrapPanel();
@@ -529,18 +529,18 @@ public sealed partial class SettingsStepView : UserControl
         details.Children.Add(new Border { Classes = { "divider" } });
         details.Children.Add(TwoColumns(
             SettingRow(
-                RowText(Translated("Build memory", "rtitle"), BoundText("MemoryText", "rdesc")),
-                Dropdown("MemoryChoices", "SelectedMemory", new FuncDataTemplate<Choice>((_, _) => BuildMemoryChoiceItem()))),
+                RowText(Translated("Build memory", "rtitle"), BoundText("MemoryDesc", "rdesc")),
+                Dropdown("MemoryChoices", "Memory", new FuncDataTemplate<Choice>((_, _) => BuildMemoryChoiceItem()))),
             SettingRow(
-                RowText(Translated("Build workers", "rtitle"), BoundText("WorkersText", "rdesc")),
-                Dropdown("WorkerChoices", "SelectedWorkers", new FuncDataTemplate<Choice>((_, _) => BuildWorkerChoiceItem())))));
+                RowText(Translated("Build workers", "rtitle"), BoundText("WorkersDesc", "rdesc")),
+                Dropdown("WorkerChoices", "Workers", new FuncDataTemplate<Choice>((_, _) => BuildWorkerChoiceItem())))));
         details.Children.Add(new Border { Classes = { "divider" } });
         details.Children.Add(SettingRow(
             RowText(Translated("Build files", "rtitle"), buildFiles),
-            ChangeButton("ChangeBuildFolderCommand")));
-        // The details stay built but hidden until ShowAdvanced is true. Toggling only flips
+            ChangeButton("ChangeWorkCommand")));
+        // The details stay built but hidden until AdvancedOpen is true. Toggling only flips
         // visibility, so bindings and selections survive collapsing.
-        Bound(details, Visual.IsVisibleProperty, "ShowAdvanced");
+        Bound(details, Visual.IsVisibleProperty, "AdvancedOpen");
 
         var section = new StackPanel();
         section.Children.Add(toggle);
