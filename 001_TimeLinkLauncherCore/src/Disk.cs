@@ -3,11 +3,11 @@ namespace TimeLinkLauncher.Core;
 /// <summary>Sizes and free space of folders and drives.</summary>
 public static class Disk
 {
-    /// <summary>Free bytes on the drive holding the path, found through its nearest existing folder; -1 when unknown.</summary>
-    public static long FreeBytes(string path)
+    /// <summary>Free bytes on the drive holding the path; null when unknown.</summary>
+    public static long? FreeBytes(string path)
     {
         try { return new DriveInfo(DriveName(path)).AvailableFreeSpace; }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { return -1; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) { return null; }
     }
 
     /// <summary>The drive (mount point) a path is on.</summary>
