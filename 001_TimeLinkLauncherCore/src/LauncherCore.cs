@@ -32,7 +32,7 @@ public interface IUserRegistry
     /// <summary>
     /// Keyed by a registry path; values are returned as stored objects.
     /// </summary>
-    IReadOnlyDictionary<string, object> Read(string key);
+    IReadOnlyDictionary<string, object>? Read(string key);
     void Write(string key, IReadOnlyDictionary<string, object> values);
     void Delete(string key);
 }
@@ -42,7 +42,7 @@ public interface IShortcutMaker
     /// <summary>
     /// Creates or replaces a shortcut at the link path.
     /// </summary>
-    void Make(string link, string target, string arguments, string icon, string description);
+    void Make(string link, string target, string? arguments, string icon, string description);
     void Remove(string link);
 }
 

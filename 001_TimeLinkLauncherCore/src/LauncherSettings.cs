@@ -55,7 +55,7 @@ public sealed class LauncherSettings
     /// <summary>The crash logs that are known, and the moment each stopped being new.</summary>
     public Dictionary<string, long>? SeenCrashLogs { get; set; } = new Dictionary<string, long>();
 
-    /// <summary>Seconds since the epoch that crash checks go back to. An absent value means there is nothing to go back to.</summary>
+    /// <summary>The UTC ticks that crash checks go back to. An absent value means there is nothing to go back to.</summary>
     public long? CrashChecksSince { get; set; }
 
     /// <summary>The channel a build should be made from: the one chosen here, else the one the launcher runs on.</summary>

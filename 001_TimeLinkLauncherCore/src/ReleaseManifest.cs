@@ -18,7 +18,8 @@ public static class ReleaseManifest
     /// <summary>Whether a release carries files of a product. A release can
     /// carry both apps, so the asset names tell them apart.</summary>
     public static bool Ships(ListedRelease r, Product product) =>
-        r.Assets.Any(a => a.Name.StartsWith(FilePrefix(product), StringComparison.Ordinal));
+        r.Assets.Any(a => a.Name.StartsWith(FilePrefix(product), StringComparison.Ordinal)
+            && (product.Name == Product.Launcher.Name || !a.Name.StartsWith(FilePrefix(Product.Launcher), StringComparison.Ordinal)));
 
     /// <summary>The releases, from the repositories API's list of
     /// releases.</summary>

@@ -23,7 +23,7 @@ public static class SignedSums
     /// <summary>Room for every platform many times over.</summary>
     public const int MaxBytes = 1 << 20;
 
-    /// <param name="keys">Normally <see cref="ReleaseKeys.ForThisBuild"/>.</param>
+    /// <param name="keys">Normally <see cref="ReleaseKeys.Current"/>.</param>
     /// <returns>
     /// file name -&gt; sha256, trusted or refuse. Refusing is the point: an
     /// unsigned manifest would make every digest in it untrusted.
