@@ -22,7 +22,7 @@ public sealed class HookshotImportViewModel : ViewModelBase
     private string problem;
     private bool busy;
 
-    public List<Source> Sources { get; } = new();
+    public List<Source> Sources { get; private set; } = new();
     public bool HasSources => Sources.Count > 0;
     public bool NoSources => Sources.Count == 0;
 
@@ -64,8 +64,7 @@ public sealed class HookshotImportViewModel : ViewModelBase
 
     private void Load(string folder)
     {
-        Sources.Clear();
-        Sources.AddRange(HookshotSaves.Find(Env, folder).Select(s => new Source(this, s)));
+        Sources = HookshotSaves.Find(Env, folder).Select(s => new Source(this, s)).ToList();
         // Only a folder the player picked reports a problem; the automatic search at start shows
         // NoneText instead.
         if (folder != null && Sources.Count == 0)

@@ -9,7 +9,7 @@ namespace TimeLinkLauncher.Views
     public sealed partial class HookshotSettingsView : UserControl
     {
         /// <summary>
-        /// Logic lives in HookshotVM via x:DataType bindings; this view adds no behavior of its
+        /// Logic lives in HookshotSettingsViewModel via x:DataType bindings; this view adds no behavior of its
         /// own.
         /// </summary>
         public HookshotSettingsView()
