@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Net.Sockets;
 
 namespace TimeLinkLauncher.Core;
 
@@ -25,28 +26,33 @@ public sealed class HttpFetcher : IFetcher
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Accept.ParseAdd(accept);
-        return await Send(url, cancel, async (response, token) => await response.Content.ReadAsStringAsync(token).ConfigureAwait(false), request).ConfigureAwait(false);
+        return await Send(url, cancel, async (response, timer) => await response.Content.ReadAsStringAsync(timer.Token).ConfigureAwait(false), request).ConfigureAwait(false);
     }
 
     public Task DownloadAsync(string url, Stream to, Action<long> progress, CancellationToken cancel) =>
-        Send(url, cancel, async (response, token) =>
+        Send(url, cancel, async (response, timer) =>
         {
-            await using var from = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+            await using var from = await response.Content.ReadAsStreamAsync(timer.Token).ConfigureAwait(false);
             var buffer = new byte[81920];
             long done = 0;
             int n;
-            while ((n = await from.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
+            while ((n = await from.ReadAsync(buffer, timer.Token).ConfigureAwait(false)) > 0)
             {
-                await to.WriteAsync(buffer.AsMemory(0, n), token).ConfigureAwait(false);
+                await to.WriteAsync(buffer.AsMemory(0, n), timer.Token).ConfigureAwait(false);
                 progress(done += n);
+                // The timeout is for a server gone silent, not for the whole file: each chunk restarts it.
+                timer.CancelAfter(timeout);
             }
             return true;
         }, new HttpRequestMessage(HttpMethod.Get, url));
 
-    /// <summary>Sends and reads within the timeout; a timeout, a refused connection or a 5xx/429 is transient, other answers are not.</summary>
-    async Task<T> Send<T>(string url, CancellationToken cancel, Func<HttpResponseMessage, CancellationToken, Task<T>> read, HttpRequestMessage request)
+    /// <summary>Sends and reads within the timeout; as NetFailure words them, a timeout, a refused connection, an answer cut off
+    /// or a 5xx/429 is transient, other failures are not.</summary>
+    async Task<T> Send<T>(string url, CancellationToken cancel, Func<HttpResponseMessage, CancellationTokenSource, Task<T>> read, HttpRequestMessage request)
     {
-        var host = new Uri(url).Host;
+        var uri = new Uri(url);
+        var host = uri.Host;
+        var proxy = HttpClient.DefaultProxy.IsBypassed(uri) ? null : HttpClient.DefaultProxy.GetProxy(uri);
         using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         timer.CancelAfter(timeout);
         try
@@ -57,7 +63,7 @@ public sealed class HttpFetcher : IFetcher
                 var status = (int)response.StatusCode;
                 if (status >= 400)
                     throw new FetchException(NetFailure.Status(status, host), transient: status >= 500 || status == 429);
-                return await read(response, timer.Token).ConfigureAwait(false);
+                return await read(response, timer).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) when (!cancel.IsCancellationRequested)
@@ -66,7 +72,8 @@ public sealed class HttpFetcher : IFetcher
         }
         catch (HttpRequestException e)
         {
-            throw new FetchException(NetFailure.Why(e, host), transient: e.StatusCode is null or >= System.Net.HttpStatusCode.InternalServerError, e);
+            throw new FetchException(NetFailure.Why(e, host, proxy), transient: e.HttpRequestError is HttpRequestError.InvalidResponse or HttpRequestError.ResponseEnded
+                || e.InnerException is SocketException { SocketErrorCode: SocketError.ConnectionRefused or SocketError.TimedOut }, e);
         }
         catch (IOException e)
         {

@@ -6,7 +6,9 @@ public sealed record Product(
     string Repo,          // "owner/name" on GitHub
     int FirstMajor)
 {
-    public const string Server = "https://api.github.com";
+    /// <summary>Points the release server elsewhere (read at each use); unset, it is GitHub's API.</summary>
+    public const string ServerVariable = "TIMELINK_LAUNCHER_SERVER";
+    public static string Server => Environment.GetEnvironmentVariable(ServerVariable) ?? "https://api.github.com";
 
     public string Api => Server + "/repos/" + Repo;
 
