@@ -46,7 +46,7 @@ public sealed class HttpFetcher : IFetcher
             return true;
         }, new HttpRequestMessage(HttpMethod.Get, url));
 
-    /// <summary>Sends and reads within the timeout; as NetFailure words them, a timeout, a refused connection, an answer cut off
+    /// <summary>Sends and reads within the timeout (a download's restarts with each chunk); as NetFailure words them, a timeout, a refused connection, an answer cut off
     /// or a 5xx/429 is transient, other failures are not.</summary>
     async Task<T> Send<T>(string url, CancellationToken cancel, Func<HttpResponseMessage, CancellationTokenSource, Task<T>> read, HttpRequestMessage request)
     {
