@@ -14,30 +14,37 @@ public static class GameFiles
 {
     static readonly string[] Extensions = [".nup", ".nx"];
 
-    /// <summary>The folders searched, with the words that say where a file was found.</summary>
-    public static IReadOnlyList<(string Folder, string Where)> Places(Platform platform)
+    /// <summary>The folders searched, with the words that say where a file was found and how many folder levels deep.</summary>
+    public static IReadOnlyList<(string Folder, string Where, int Depth)> Places(Platform platform)
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var places = new List<(string, string)>
+        var places = new List<(string, string, int)>
         {
-            (Path.Combine(home, "Downloads"), "Downloads"),
-            (Path.Combine(home, "Desktop"), "Desktop"),
-            (Path.Combine(home, "Documents"), "Documents"),
-            (Path.Combine(home, "Games"), "Games"),
+            (Path.Combine(home, "Downloads"), "Downloads", 2),
+            (Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Desktop", 2),
+            (Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Documents", 2),
         };
+        // The top of the drives: every drive on Windows, the ones mounted for the user on Linux.
+        try
+        {
+            foreach (var d in DriveInfo.GetDrives())
+                if (platform == Platform.Windows || d.Name.StartsWith("/media/") || d.Name.StartsWith("/run/media/"))
+                    places.Add((d.Name, d.Name, 0));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         return places.Where(p => Directory.Exists(p.Item1)).ToList();
     }
 
-    /// <summary>Every game file in the places, two folder levels deep.</summary>
-    public static IReadOnlyList<FoundGameFile> Find(IReadOnlyList<(string Folder, string Where)> places)
+    /// <summary>Every game file in the places, the place itself included.</summary>
+    public static IReadOnlyList<FoundGameFile> Find(IReadOnlyList<(string Folder, string Where, int Depth)> places)
     {
         var found = new List<FoundGameFile>();
-        var options = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, MaxRecursionDepth = 2 };
-        foreach (var (folder, where) in places)
+        foreach (var (folder, where, depth) in places)
         {
+            var options = new EnumerationOptions { IgnoreInaccessible = true, RecurseSubdirectories = true, MaxRecursionDepth = depth };
             try
             {
-                foreach (var path in Directory.EnumerateFileSystemEntries(folder, "*", options))
+                foreach (var path in Directory.EnumerateFileSystemEntries(folder, "*", options).Prepend(folder))
                     if (FromPath(path, where) is { } f && !found.Any(x => x.Path == f.Path)) found.Add(f);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

@@ -24,7 +24,7 @@ public sealed partial class FilesStepViewModel : ViewModelBase, IWizardPage
         BrowseCommand = new Command(() => BrowseAsync());
         FoldersCommand = new Command(() => FoldersAsync());
         RetryCommand = new Command(StartTools, () => toolsFailed);
-        RequirementsCommand = new Command(() => Main.Host?.Open("https://docs.example/timeLink/getting-started.md"));
+        RequirementsCommand = new Command(() => Main.Host?.Open(SystemRequirements.Url));
         Task.Run(() => SystemRequirements.Check(job.InstallDir)).ContinueWith(task => Ui.Post(() =>
         {
             // A crash or fault in the check shows as the gray unknown state instead of leaving
