@@ -35,8 +35,9 @@ public sealed class DeleteViewModel : ViewModelBase
     public string Folder => ShownPath.Of(build.Entry.Folder);
     public string FolderFull => build.Entry.Folder;
 
-    /// <summary>The build Play will start after this one is gone, so deleting the default says so in advance.</summary>
-    private BuildEntry Next => Main.Service.Registry.Builds.FirstOrDefault(b => b.Id != build.Entry.Id);
+    /// <summary>The build Play will start after this one is gone, so deleting the default says so in advance:
+    /// the first stable one, as the delete makes it, else the first the registry keeps.</summary>
+    private BuildEntry Next => Main.Service.Registry.Builds.Where(b => b.Id != build.Entry.Id).OrderBy(b => UpdatePolicy.ChannelOf(b.Channel, b.Version) != "stable").FirstOrDefault();
     /// <summary>
     /// The note shows only when the build being deleted is the default and another build remains to
     /// take its place.
