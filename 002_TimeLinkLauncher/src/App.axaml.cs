@@ -5,6 +5,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
@@ -41,6 +42,19 @@ public sealed partial class App : Avalonia.Application
         0x33FFFFFF, 0x40FFFFFF, 0x08FFFFFF, 0x40FFFFFF, 0x12FFFFFF, 0x14FFFFFF,
         0x80FFFFFF, 0xFFB9C8FF, 0x143D63E6, 0x0FFFFFFF, 0x05FFFFFF, 0xFF3357D0,
         0xFF539C7A, 0xFFEC8B80, 0xFFD2685C, 0xFFC42B1C, 0xFFA8261A, 0xFF93AAFF,
+    };
+
+    /// <summary>
+    /// The names styles and views read, each given the palette brush of its role (the number is N of ThemeBrushN).
+    /// </summary>
+    private static readonly (string Name, int Brush)[] ThemeBrushRoles =
+    {
+        ("Raised", 3), ("LineStrong", 5), ("Ink", 6), ("InkSoft", 7), ("InkFaint", 8), ("Brand", 9), ("Accent", 9),
+        ("BrandStrong", 10), ("InkInverse", 11), ("AccentFg", 11), ("Go", 12), ("Warn", 15), ("Bad", 16),
+        ("Glass", 18), ("GlassLine", 19), ("InkLine", 20), ("GlassFillStrong", 21), ("GoSoft", 22), ("BadSoft", 23),
+        ("WarnSoft", 24), ("BrandSoft", 25), ("InkFaintText", 26), ("FieldFill", 27), ("GlassPress", 28),
+        ("QuietFill", 29), ("FieldLine", 30), ("FieldLineStrong", 31), ("GlassLineStrong", 32), ("TickLine", 34),
+        ("QuietLine", 35), ("SoftNum", 36), ("BrandInk", 38), ("InfoInk", 38), ("FocusRing", 48),
     };
 
     public static void Main(string[] args)
@@ -96,9 +110,54 @@ public sealed partial class App : Avalonia.Application
         base.OnFrameworkInitializationCompleted();
     }
 
+    private const string FocusRingResourceKey = "FocusRing";
+
+    internal static Control CreateLargeFocusAdorner()
+        => CreateFocusRing(new Thickness(-4), 14);
+
+    internal static Control CreateNarrowFocusAdorner()
+        => CreateFocusRing(new Thickness(-4, -2, -4, -2), 6);
+
+    internal static Control CreateInsetFocusAdorner()
+        => CreateFocusRing(new Thickness(2), 6);
+
+    internal static Control CreateCardFocusAdorner()
+        => CreateFocusRing(new Thickness(-4), 15);
+
+    internal static Control CreateMediumFocusAdorner()
+        => CreateFocusRing(new Thickness(-4, -3, -4, -3), 6);
+
+    internal static Control CreateSecondaryInsetFocusAdorner()
+        => CreateFocusRing(new Thickness(2), 6);
+
+    internal static Control CreatePanelFocusAdorner()
+        => CreateFocusRing(new Thickness(-4), 12);
+
+    /// <summary>
+    /// A margin of -4 on a 100x40 control yields a 108x48 ring; the inset variants' +2 keeps
+    /// the ring inside instead.
+    /// </summary>
+    private static Border CreateFocusRing(Thickness margin, double cornerRadius)
+    {
+        var ring = new Border
+        {
+            Margin = margin,
+            CornerRadius = new CornerRadius(cornerRadius),
+            BorderThickness = new Thickness(2),
+        };
+        // Negative margins push the ring past the control's edges, so the adorner layer must
+        // not clip it or those outer pixels would be cut off.
+        AdornerLayer.SetIsClipEnabled(ring, false);
+        // If there is no current application or the key is not found, the brush is null and
+        // the ring draws nothing.
+        ring.BorderBrush = Current?.FindResource(FocusRingResourceKey) as IBrush;
+        return ring;
+    }
+
     private static AppBuilder BuildAvaloniaApp()
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()
+            .WithInterFont()
             .LogToTrace();
 
     private void AddThemeResources()
@@ -106,12 +165,16 @@ public sealed partial class App : Avalonia.Application
         // Keys are 1-based: index 0 becomes ThemeBrush1, index 47 becomes ThemeBrush48.
         for (var i = 0; i < ThemeBrushColors.Length; i++)
             Resources[$"ThemeBrush{i + 1}"] = new SolidColorBrush(Color.FromUInt32(ThemeBrushColors[i]));
+        foreach (var (name, brush) in ThemeBrushRoles)
+            Resources[name] = Resources[$"ThemeBrush{brush}"];
+        Resources["RadiusControl"] = new CornerRadius(9);
 
         // Tabular figures give every digit the same advance width, so numbers in columns line up.
         Resources["TabularNumbers"] = new FontFeatureCollection { FontFeature.Parse("+tnum") };
-        Resources["UiFontFamily"] = new FontFamily(ThemeBaseUri, "avares://TimeLinkLauncher/Assets/Fonts#Inter");
+        Resources["UiFontFamily"] = new FontFamily(ThemeBaseUri, "fonts:Inter#Inter");
         // The family name is a fallback list; the first font installed on the machine is used.
         Resources["MonoFontFamily"] = new FontFamily(ThemeBaseUri, "Cascadia Mono, Consolas, JetBrains Mono, DejaVu Sans Mono, monospace");
+        Resources["Mono"] = Resources["MonoFontFamily"];
         Resources["BorderedContentTemplate"] = CreateBorderedContentTemplate();
 
         // Every BusyContent gets this code-built template, so no XAML template is needed for it.
@@ -152,19 +215,19 @@ public sealed partial class App : Avalonia.Application
             panel.Children.Add(idle);
             idle.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
             idle.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+            idle.Bind(Visual.IsVisibleProperty, new TemplateBinding(BusyContent.IsBusyProperty) { Converter = BoolConverters.Not });
             // Template priority lets local values or styles on the templated parent override these
             // defaults.
             idle.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
             idle.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
 
-            // Idle content and the busy row share one Panel and overlap in the centre.
+            // Idle content and the busy row share one Panel in the centre; one of them shows at a time.
             var busy = new StackPanel { Name = "Busy" }.RegisterInNameScope(scope);
             panel.Children.Add(busy);
             busy.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
             busy.SetValue(StackPanel.SpacingProperty, 8d, BindingPriority.Template);
-            // The busy row starts hidden and nothing in this template toggles it, so IsBusy has no
-            // effect here unless a style changes it.
-            busy.SetValue(Visual.IsVisibleProperty, false, BindingPriority.Template);
+            // The busy row shows while IsBusy is set, in place of the idle content.
+            busy.Bind(Visual.IsVisibleProperty, new TemplateBinding(BusyContent.IsBusyProperty));
             busy.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
             busy.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
 

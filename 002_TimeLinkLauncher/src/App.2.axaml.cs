@@ -1,7 +1,0 @@
-using Avalonia;
-
-namespace TimeLinkLauncher;
-
-public sealed partial class App : Application
-{
-}
