@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace TimeLinkLauncher.Controls;
@@ -12,7 +13,14 @@ public static partial class Motion
     {
         if (OperatingSystem.IsWindows())
             return SystemParametersInfo(0x1042 /* SPI_GETCLIENTAREAANIMATION */, 0, out var on, 0) && !on;
-        return Environment.GetEnvironmentVariable("GTK_ENABLE_ANIMATIONS") == "0";
+        // GNOME keeps the switch in gsettings; where there is no gsettings, motion stays on.
+        try
+        {
+            using var gsettings = Process.Start(new ProcessStartInfo("gsettings", "get org.gnome.desktop.interface enable-animations")
+                { RedirectStandardOutput = true, RedirectStandardError = true });
+            return gsettings?.StandardOutput.ReadToEnd().Trim() == "false";
+        }
+        catch (System.ComponentModel.Win32Exception) { return false; }
     }
 
     [LibraryImport("user32.dll", EntryPoint = "SystemParametersInfoW")]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
@@ -16,8 +17,15 @@ public class TExtension : MarkupExtension
 
     public TExtension(string text) => this.text = text;
 
+    /// <summary>One live text per English text, so views made again and again add no more handlers to Tr.Changed.</summary>
+    static readonly Dictionary<string, Live> texts = new(StringComparer.Ordinal);
+
     public override object ProvideValue(IServiceProvider serviceProvider) =>
-        new Binding(nameof(Live.Text)) { Source = new Live(text), Mode = BindingMode.OneWay };
+        new Binding(nameof(Live.Text))
+        {
+            Source = texts.TryGetValue(text, out var live) ? live : texts[text] = new Live(text),
+            Mode = BindingMode.OneWay,
+        };
 
     /// <summary>The text in the current language, saying so when the language changes.</summary>
     sealed class Live : INotifyPropertyChanged
