@@ -185,7 +185,7 @@ public sealed class SettingsViewModel : ViewModelBase
             foreach (var o in Channels) o.Changed();
             Raise(nameof(ChannelHint));
             // Not awaited: the check runs in the background and the setter returns at once.
-            Main.Home.CheckReleasesAsync();
+            _ = Main.Home.CheckReleasesAsync();
         }
     }
 
