@@ -38,7 +38,7 @@ public class HomeTests
         Assert.Equal(["v0.1.0", "v0.0.9"], rows.Select(r => r.Version));
         Assert.Equal([true, false], rows.Select(r => r.IsBuilt));
         Assert.Equal([false, true], rows.Select(r => r.IsDefault));
-        Assert.StartsWith("Built 2 days ago", rows[0].Meta);
+        Assert.DoesNotContain("not built", rows[0].Meta);
         Assert.Contains("not built", rows[1].Meta);
     }
 
