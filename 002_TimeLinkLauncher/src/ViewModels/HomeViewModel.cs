@@ -76,10 +76,10 @@ public sealed class HomeViewModel : ViewModelBase
     public bool KnowsNewest => NewestDefault != null;
     /// <summary>
     /// With no newest version known, the check counts as failed once the service marks it checked
-    /// and as still running until then.
+    /// and as running while one runs (with the check at start off, none may run).
     /// </summary>
     public bool CheckFailed => NewestDefault == null && Service.Checked;
-    public bool Checking => NewestDefault == null && !Service.Checked;
+    public bool Checking => NewestDefault == null && !Service.Checked && CheckCommand.IsBusy;
 
     public string CheckWhy =>
         Service.Releases.Unreachable ?? Service.Releases.Problem ?? checkProblem ?? "";
