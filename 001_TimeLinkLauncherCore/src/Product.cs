@@ -6,9 +6,9 @@ public sealed record Product(
     string Repo,          // "owner/name" on GitHub
     int FirstMajor)
 {
-    /// <summary>Points the release server elsewhere (read at each use); unset, it is GitHub's API.</summary>
+    /// <summary>Points the release server elsewhere (read at each use); unset or empty, it is GitHub's API.</summary>
     public const string ServerVariable = "TIMELINK_LAUNCHER_SERVER";
-    public static string Server => Environment.GetEnvironmentVariable(ServerVariable) ?? "https://api.github.com";
+    public static string Server => Environment.GetEnvironmentVariable(ServerVariable) is { Length: > 0 } server ? server : "https://api.github.com";
 
     public string Api => Server + "/repos/" + Repo;
 
