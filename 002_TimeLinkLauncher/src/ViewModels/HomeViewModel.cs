@@ -76,10 +76,10 @@ public sealed class HomeViewModel : ViewModelBase
     public bool KnowsNewest => NewestDefault != null;
     /// <summary>
     /// With no newest version known, the check counts as failed once the service marks it checked
-    /// and as still running until then.
+    /// and as still running while it runs; with none started (the check at start turned off), neither.
     /// </summary>
     public bool CheckFailed => NewestDefault == null && Service.Checked;
-    public bool Checking => NewestDefault == null && !Service.Checked;
+    public bool Checking => NewestDefault == null && !Service.Checked && CheckCommand.IsBusy;
 
     public string CheckWhy =>
         Service.Releases.Unreachable ?? Service.Releases.Problem ?? checkProblem ?? "";
