@@ -186,13 +186,14 @@ public sealed class MainViewModel : ViewModelBase
         Service = service;
         Home = new HomeViewModel(this);
         page = Home;
+        // Crash news is offered only when the launcher starts for a play, and before that play
+        // starts the game, which would be running and would write its log anew.
+        if (start.Kind == StartKind.Play) OfferCrash();
         Home.Open(start);
 
         MinimizeCommand = new Command(() => Host?.Minimize());
         CloseCommand = new Command(() => Host?.Close());
         SettingsCommand = new Command(ShowSettings);
-        // Crash news is offered only when the launcher starts for a play.
-        if (start.Kind == StartKind.Play) OfferCrash();
     }
 
     // How far back a crash log still counts as news.
