@@ -2,6 +2,7 @@ using TimeLinkLauncher.ViewModels;
 
 namespace TimeLinkLauncher.Tests;
 
+[Collection("The game runs")]
 public class HomeTests
 {
     static string Built(string parent, string tag)
@@ -57,6 +58,27 @@ public class HomeTests
         Assert.False(Directory.Exists(inner));
         Assert.Equal([outer], service.Registry.Builds.Select(b => b.Folder));
         Assert.Single(BuildRegistry.Load(Path.Combine(home, "builds.json")).Builds);
+    }
+
+    [Fact]
+    public void DeleteIsRefusedWhileTheGameRuns()
+    {
+        var home = Directory.CreateTempSubdirectory().FullName;
+        var folder = Built(home, "v0.1.0");
+        var exe = Path.Combine(folder, "bin", "timeLink");
+        File.WriteAllText(exe, "#!/bin/sh\nsleep 5\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var main = new MainViewModel(Open(home, (folder, "v0.1.0", true)), StartRequest.Parse([]));
+
+        using var game = System.Diagnostics.Process.Start(GamePlay.StartInfo(folder, Platform.Linux, null, null))!;
+        try
+        {
+            new DeleteViewModel(main, main.Home.Builds[0]).DeleteCommand.Execute(null);
+            Assert.StartsWith("Close timeLink first", main.Home.Notice);
+            Assert.True(Directory.Exists(folder));
+            Assert.Single(main.Service.Registry.Builds);
+        }
+        finally { game.Kill(entireProcessTree: true); }
     }
 
     [Fact]

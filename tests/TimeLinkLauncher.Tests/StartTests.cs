@@ -1,5 +1,8 @@
+using TimeLinkLauncher.ViewModels;
+
 namespace TimeLinkLauncher.Tests;
 
+[Collection("The game runs")]
 public class StartTests
 {
     [Fact]
@@ -21,24 +24,34 @@ public class StartTests
     }
 
     [Fact]
-    public void ACrashIsFoundOnceAndNotAgainOnTheNextStart()
+    public void APlayStartShowsANewCrashOnceBeforeTheGameStartsAgain()
     {
         var home = Directory.CreateTempSubdirectory().FullName;
         var build = Path.Combine(home, "v1");
         Directory.CreateDirectory(Path.Combine(build, CrashCheck.LogsFolder));
+        Directory.CreateDirectory(Path.Combine(build, "bin"));
+        // The game stays a moment, running while the launcher that started it goes on.
+        File.WriteAllText(Path.Combine(build, "bin", "timeLink"), "#!/bin/sh\nsleep 0.5\n");
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(Path.Combine(build, "bin", "timeLink"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.WriteAllText(Path.Combine(build, CrashCheck.LogsFolder, CrashCheck.LogName),
             "started\nCRASH: exception 0xc0000005 (write to 0x0) at timeLink+0x10\n");
         Assert.Null(CrashCheck.Find(build, 0, notBeforeTicks: DateTime.UtcNow.AddMinutes(1).Ticks));
+        Ui.Post = a => a();
+        LauncherService Open()
+        {
+            var service = LauncherService.Open(Platform.Linux, new LauncherHome(home));
+            service.SaveEnv = new SaveEnvironment(Platform.Linux, n => n == "XDG_DATA_HOME" ? home : null);
+            return service;
+        }
+        var first = Open();
+        first.Ensure(build);
+        first.Settings.CrashChecksSince = DateTime.UtcNow.AddMinutes(-1).Ticks;
+        var play = StartRequest.Parse(["--play", build]);
 
-        var settingsPath = Path.Combine(home, "settings.json");
-        var settings = LauncherSettings.Load(settingsPath);
-        var found = CrashCheck.Find(build, settings.SeenCrashLogs!.GetValueOrDefault(build))!;
-        Assert.Equal(ProblemKind.GameCrashed, found.Problem.Kind);
-        settings.SeenCrashLogs![build] = found.WriteTicks;
-        settings.Save(settingsPath);
-
-        var next = LauncherSettings.Load(settingsPath);
-        Assert.Null(CrashCheck.Find(build, next.SeenCrashLogs!.GetValueOrDefault(build)));
+        var page = Assert.IsType<ProblemPageViewModel>(new MainViewModel(first, play).Page);
+        Assert.Equal(ProblemKind.GameCrashed, page.Problem.Kind);
+        Thread.Sleep(1500);
+        Assert.IsType<HomeViewModel>(new MainViewModel(Open(), play).Page);
     }
 
     [Fact]
