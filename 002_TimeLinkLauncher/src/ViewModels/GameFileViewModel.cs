@@ -62,11 +62,13 @@ public sealed class GameFileViewModel : ViewModelBase
     public bool Dim => check is { } c && c.Status != GameCheckStatus.Supported;
     public bool CanPick => !Dim;
 
+    // What a refused click shows for a moment: a binding passes on only a value that changed.
+    bool? clicked;
     public bool IsPicked
     {
-        get => step.Picked == this;
-        // Refusing a pick raises IsPicked again so the control springs back to unpicked.
-        set { if (value && CanPick) step.Picked = this; else Raise(); }
+        get => clicked ?? step.Picked == this;
+        // Refusing a pick raises IsPicked with the click, then again after it, so the control springs back.
+        set { if (value && CanPick) step.Picked = this; else { clicked = value; Raise(); clicked = null; Ui.Post(() => Raise(nameof(IsPicked))); } }
     }
     public void PickedChanged() => Raise(nameof(IsPicked));
 }

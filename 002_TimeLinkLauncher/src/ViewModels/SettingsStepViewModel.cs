@@ -71,7 +71,8 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
 
     public bool Dlss
     {
-        get => s.Dlss;
+        // Reads on while its licence is open, so the switch the click flipped goes back off on Decline.
+        get => s.Dlss || Main.Modal is LicenceViewModel { Nvidia: true };
         set
         {
             if (value == s.Dlss) return;
@@ -86,7 +87,7 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
                     Save();
                     RaiseUpscalers();
                 }, declined: RaiseUpscalers);
-                // A native switch flips before its handler runs: put it back until the reader says yes.
+                // A native switch flips before its handler runs: it stays on while the licence is open.
                 Raise();
                 return;
             }
@@ -110,8 +111,9 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
     public bool Fsr
     {
         // A stored true still shows off if the licence or notice is missing, or if this build
-        // can't make FSR. The saved choice stays and returns when both hold.
-        get => s.Fsr && FsrKnown && FsrBuildable;
+        // can't make FSR. The saved choice stays and returns when both hold. On while its licence
+        // is open, as Dlss.
+        get => (s.Fsr && FsrKnown && FsrBuildable) || Main.Modal is LicenceViewModel { Nvidia: false };
         set
         {
             // Compares with the shown value and not s.Fsr, so a hidden stored true can still lead
