@@ -22,6 +22,7 @@ public sealed class BuildJob
         Channel = channel;
         Version = version;
         Replaces = replaces;
+        From = kind == JobKind.Update ? replaces?.Version : null;
 
         var service = main.Service;
         // A rebuild goes into the same folder.
@@ -38,9 +39,10 @@ public sealed class BuildJob
     public string Version { get; }
     public BuildEntry? Replaces { get; }
     /// <summary>
-    /// Only an update has a version it comes from; a rebuild keeps the same one.
+    /// Only an update has a version it comes from; a rebuild keeps the same one. Taken at the
+    /// start, since registering the update rewrites the replaced entry's version.
     /// </summary>
-    public string? From => Kind == JobKind.Update ? Replaces?.Version : null;
+    public string? From { get; }
     public string Shown => Versions.Shown(Version);
     public string? ShownFrom => From != null ? Versions.Shown(From) : null;
     public string InstallDir { get; set; }
