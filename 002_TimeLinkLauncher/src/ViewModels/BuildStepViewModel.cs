@@ -342,8 +342,6 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
         // This is taken before Add. The first build ever saved is added with this flag set to
         // true.
         bool wasEmpty = registry.Builds.Count == 0;
-        // Taken before Replace, which moves the entry it replaces on to the new version.
-        var from = job.From;
         // An update replaces the old entry only if that entry is still in the list. Otherwise the
         // build is added as a new one.
         var entry = job.Kind == JobKind.Update && job.Replaces is { } old && registry.Find(old.Id) is not null
@@ -368,7 +366,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
 
         // The total time shown adds the time spent downloading tools to the time measured for this
         // build.
-        job.Main.Navigate(new ReadyViewModel(job.Main, entry, job.Kind, from, clock.Elapsed + job.ToolsTime, banner));
+        job.Main.Navigate(new ReadyViewModel(job.Main, entry, job.Kind, job.From, clock.Elapsed + job.ToolsTime, banner));
     }
 
     /// <summary>Feeds a stored log through the same parser, one line at a time, each at the time it was first said.</summary>
