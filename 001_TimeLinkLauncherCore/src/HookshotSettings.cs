@@ -151,13 +151,10 @@ public static class HookshotSettings
                     SaveRefusal.Running, running2);
         }
 
-        var stamp = (now ?? (() => DateTime.Now))().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
         backupRoot = Folder(backupRoot, false);
-        var backup = Path.Combine(backupRoot, "hookshot-settings-" + stamp);
         // Suffixes from -2 upward keep two imports made within the same second from sharing a
         // backup folder.
-        for (var n = 2; Directory.Exists(backup) || File.Exists(backup); n++)
-            backup = Path.Combine(backupRoot, $"hookshot-settings-{stamp}-{n}");
+        var backup = Saves.NewBackup(backupRoot, "hookshot-settings", (now ?? (() => DateTime.Now))());
         // The backup check runs after the name is chosen so that it sees the real final path.
         if (Saves.Inside(source, backup) || Saves.Inside(target, backup))
             throw new SaveFailure("Choose a backup folder outside both game folders.", SaveRefusal.Other);
