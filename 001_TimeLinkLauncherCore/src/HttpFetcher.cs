@@ -24,7 +24,8 @@ public sealed class HttpFetcher : IFetcher
 
     public async Task<string> GetTextAsync(string url, string accept, CancellationToken cancel)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        // Send disposes the request, as it does a download's.
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
         request.Headers.Accept.ParseAdd(accept);
         return await Send(url, cancel, async (response, timer) => await response.Content.ReadAsStringAsync(timer.Token).ConfigureAwait(false), request).ConfigureAwait(false);
     }
