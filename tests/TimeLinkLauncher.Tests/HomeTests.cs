@@ -5,7 +5,7 @@ namespace TimeLinkLauncher.Tests;
 [Collection("The game runs")]
 public class HomeTests
 {
-    static string Built(string parent, string tag)
+    internal static string Built(string parent, string tag)
     {
         var folder = Path.Combine(parent, tag);
         Directory.CreateDirectory(Path.Combine(folder, "bin"));
@@ -14,7 +14,7 @@ public class HomeTests
         return folder;
     }
 
-    static LauncherService Open(string home, params (string Folder, string Version, bool Default)[] builds)
+    internal static LauncherService Open(string home, params (string Folder, string Version, bool Default)[] builds)
     {
         var entries = builds.Select((b, i) => new BuildEntry
         {

@@ -1,5 +1,8 @@
+using TimeLinkLauncher.ViewModels;
+
 namespace TimeLinkLauncher.Tests;
 
+[Collection("The game runs")]
 public class SavesTests
 {
     /// <summary>An environment whose home and XDG data folder are a fresh temp folder.</summary>
@@ -106,5 +109,32 @@ public class SavesTests
         Assert.Equal(["sharpness"], copy.SkippedKeys);
         Assert.Equal("volume=50\ncompile_shaders=1\noptions_version=4\n", File.ReadAllText(Path.Combine(build, "timeLink_options.ini")));
         Assert.Equal("volume=80\ncompile_shaders=1\n", File.ReadAllText(Path.Combine(copy.Backup, "timeLink_options.ini")));
+    }
+
+    [Fact]
+    public void ACopyMadeAfterItsReviewBacksUpIntoTheFolderTheReviewNamed()
+    {
+        var env = Env();
+        var folder = Write(Path.Combine(env.Data, "in"), "account.sav", "slot_00/progress.sav");
+        Write(Saves.ImportTarget(env), "account.sav", "slot_01/progress.sav");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(env.Data, "hookshot")).FullName, "hookshot_options.ini"), "volume=50\n");
+        var home = Directory.CreateTempSubdirectory().FullName;
+        var build = HomeTests.Built(home, "v0.1.0");
+        File.WriteAllText(Path.Combine(build, "timeLink_options.ini"), "volume=80\n");
+        var service = HomeTests.Open(home, (build, "v0.1.0", true));
+        service.SaveEnv = env;
+        var main = new MainViewModel(service, StartRequest.Parse([]));
+
+        var review = new SavesConfirmViewModel(new SavesViewModel(main), new SaveOp { Mode = SaveMode.Import, Folder = folder });
+        var settings = new HookshotSettingsViewModel(main);
+        settings.Target = settings.Targets[0];
+        Thread.Sleep(1100);
+        review.RunCommand.Execute(null);
+        settings.ImportCommand.Execute(null);
+
+        Assert.Equal(review.Backup, Assert.IsType<SavesResultViewModel>(main.Page).Backup);
+        Assert.True(File.Exists(Path.Combine(review.Backup!, "slot_01", "progress.sav")));
+        var written = Assert.Single(Directory.GetDirectories(env.BackupRoot, "hookshot-settings-*"));
+        Assert.Contains(Path.GetFileName(written), settings.BackupText);
     }
 }

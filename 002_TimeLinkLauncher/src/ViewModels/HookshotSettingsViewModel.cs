@@ -21,6 +21,8 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
     // More than one place it was found, in which case where they came from is the question to ask.
     private readonly bool severalSources;
     private Rows files = [];
+    // The preview's time, which names the backup the import then writes.
+    private DateTime reviewed;
 
     public HookshotSettingsViewModel(MainViewModel main)
     {
@@ -131,6 +133,7 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
         problem = null;
         preview = null;
         files = [];
+        reviewed = DateTime.Now;
         try
         {
             if (sourceFolder is not null)
@@ -140,7 +143,7 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
                 {
                     // A dry run, so the preview lists the files and the language change.
                     preview = HookshotSettings.Import(sourceFolder, Target.Folder,
-                        Main.Service.SaveEnv.BackupRoot, overwrite: true, dryRun: true,
+                        Main.Service.SaveEnv.BackupRoot, overwrite: true, dryRun: true, now: () => reviewed,
                         optionsFile: Main.Service.OptionsFileOf(Target.Folder));
                 }
             }
@@ -170,7 +173,7 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
             // The launcher setting is changed below too, only when the copied language matches
             // the preview.
             var copied = HookshotSettings.Import(sourceFolder, Target.Folder,
-                Main.Service.SaveEnv.BackupRoot, overwrite: true,
+                Main.Service.SaveEnv.BackupRoot, overwrite: true, now: () => reviewed,
                 optionsFile: Main.Service.OptionsFileOf(Target.Folder));
             // The launcher's language follows the one that was imported.
             if (change is not null && copied.Language == change)

@@ -57,6 +57,9 @@ public sealed class SavesConfirmViewModel : ViewModelBase
     /// <summary>Where To is moved to first; null until there is something there.</summary>
     public string? Backup { get; private set; }
 
+    // The review's time, which names the backup the copy then writes.
+    private readonly DateTime reviewed = DateTime.Now;
+
     /// <summary>Why this will not run, or null. Refusals are said here, before the button is there to be pressed.</summary>
     public string? Problem { get; private set; }
 
@@ -169,7 +172,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             // are known before the button is pressed; nothing is written here. Only SaveFailure,
             // IO and access errors become Problem, and any other exception escapes the
             // constructor.
-            try { Backup = Saves.Copy(src, dst, Page.Env.BackupRoot, Op.Mode == SaveMode.Import ? "import" : "export", Op.Program.Name, Op.KeepSettings, true, true).Backup; }
+            try { Backup = Saves.Copy(src, dst, Page.Env.BackupRoot, Op.Mode == SaveMode.Import ? "import" : "export", Op.Program.Name, Op.KeepSettings, true, true, now: () => reviewed).Backup; }
             catch (Exception e) when (e is SaveFailure or System.IO.IOException or System.UnauthorizedAccessException) { Problem = e.Message; }
         }
     }
@@ -183,7 +186,7 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             // The import's target is checked again here: it may have changed since the review.
             if (Op.Mode == SaveMode.Import && Saves.ImportTarget(Page.Env) != To.Path)
                 throw new SaveFailure(Tr.T("timeLink's save location changed. Go back and review the import again."));
-            var res = Saves.ImportExport(Op.Mode == SaveMode.Import, Op.Program, Op.Folder, Page.Env, Op.Profile, Op.KeepSettings);
+            var res = Saves.ImportExport(Op.Mode == SaveMode.Import, Op.Program, Op.Folder, Page.Env, Op.Profile, Op.KeepSettings, now: () => reviewed);
             if (Op.Mode == SaveMode.Import && Op.Program.Name == "nx2navi")
             {
                 // An import from nx2navi answers the one-time question about its saves.
