@@ -28,8 +28,8 @@ public static class Languages
 
     /// <summary>
     /// The supported code a stored or typed value names — the exact code ignoring case first,
-    /// then its base language (<c>de-AT</c> names German). Null when the value names no
-    /// supported language.
+    /// then the first code of its base language (<c>de-AT</c> names German, <c>en-AU</c> English (US)).
+    /// Null when the value names no supported language.
     /// </summary>
     public static string? Normalize(string? code)
     {
@@ -50,7 +50,7 @@ public static class Languages
         var baseLanguage = code.Split('-', '_')[0];
         foreach (var (c, _) in All)
         {
-            if (string.Equals(c, baseLanguage, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(c.Split('-')[0], baseLanguage, StringComparison.OrdinalIgnoreCase))
             {
                 return c;
             }

@@ -272,7 +272,7 @@ public sealed class Releases(IFetcher fetcher, Platform platform, IReadOnlyList<
 
     /// <summary>The repositories API's address of one page of the release
     /// listing.</summary>
-    public string ListUrl(int page) => $"{Product.Api}/releases?limit=50&page={page}";
+    public string ListUrl(int page) => $"{Product.Api}/releases?per_page=50&page={page}";
 
     /// <summary>The repositories API's answer to one release by tag.</summary>
     public string VersionUrl(string tag)

@@ -265,6 +265,7 @@ public static class SelfUpdate
         {
             using var p = Process.Start(info);
             if (p == null) return false;
+            using var kill = cancel.Token.Register(() => p.Kill(entireProcessTree: true));
             // Both streams are read while the process runs, so a full stderr pipe cannot block the
             // child before it exits.
             var output = p.StandardOutput.ReadToEndAsync(cancel.Token);

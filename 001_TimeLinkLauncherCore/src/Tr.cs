@@ -296,7 +296,7 @@ public static class Tr
                     catalog = Parse(reader.ReadToEnd());
                 }
             }
-            catch (Exception e) when (e is JsonException or IOException) { }
+            catch (Exception e) when (e is JsonException or IOException or InvalidOperationException or ArgumentException) { }
             // A failure is stored too, so a broken catalog is not parsed again on every switch.
             loaded[code] = catalog;
             return catalog;

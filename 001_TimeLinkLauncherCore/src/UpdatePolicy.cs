@@ -8,8 +8,9 @@ public static class UpdatePolicy
         Versions.IsChannel(channel) ? channel : Versions.TrackOf(version);
 
     // The build the launcher moves to, or null to stay. A version that is neither a release nor a nightly moves to whatever
-    // the track lists; releases and nightlies move only to something newer. A failed check is absent, and equal versions
-    // stay.
+    // the track lists; releases and nightlies move only to something newer, unless the channel lists the other kind (a
+    // release on nightly, a nightly on a release channel), which never compares and is moved to. A failed check is absent,
+    // and equal versions stay.
     public static string UpdateTo(string version, string channel, string newest)
     {
         // A channel with no entry, or a failed check, gives a null newest, which means stay.
@@ -17,6 +18,7 @@ public static class UpdatePolicy
         // A local or unrecognised build, such as a hand-made tag, always moves to the track's
         // build, even one that sorts as older.
         if (!Versions.IsRelease(version) && Versions.TrackOf(version) != Versions.Nightly) return newest;
+        if ((Versions.TrackOf(version) == Versions.Nightly) != (channel == Versions.Nightly)) return newest;
         return Versions.Newer(newest, version) ? newest : null;
     }
 

@@ -72,7 +72,7 @@ class Handler(BaseHTTPRequestHandler):
         if len(path) == 4 and path[0] == "repos" and path[3] == "releases":
             # Newest first, as GitHub lists them, a page at a time.
             listed = sorted((release(t) for t in known), key=lambda r: (r["published_at"], r["tag_name"]), reverse=True)
-            size, page = int(query.get("limit", query.get("per_page", ["30"]))[0]), int(query.get("page", ["1"])[0])
+            size, page = int(query.get("per_page", ["30"])[0]), int(query.get("page", ["1"])[0])
             self.answer(json.dumps(listed[(page - 1) * size:page * size]).encode(), "application/json")
         elif len(path) == 6 and path[0] == "repos" and path[3:5] == ["releases", "tags"] and path[5] in known:
             self.answer(json.dumps(release(path[5])).encode(), "application/json")

@@ -94,5 +94,9 @@ public class HomeTests
         Assert.Same(old, service.Registry.Builds[0]);
         Assert.Equal(("v0.2.0", true, null), (entry.Version, entry.Default, entry.Bytes));
         Assert.Equal("v0.2.0", entry.Name);
+
+        // A release on the nightly channel never compares with a nightly, and moves to it.
+        entry.Channel = Versions.Nightly;
+        Assert.Equal("nightly-17-0123abcd", UpdatePolicy.UpdateTo(entry, new Dictionary<string, string> { [Versions.Nightly] = "nightly-17-0123abcd" }));
     }
 }

@@ -64,6 +64,11 @@ public class ReleaseServerTests : IDisposable
     [Fact]
     public async Task TheCheckOffersTheNewestSignedReleaseOfEachChannel()
     {
+        // More releases than GitHub's default page of thirty, each listed before v0.1.0.
+        for (var i = 1; i <= 30; i++)
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, $"v0.0.{i}-rc.1")).FullName,
+                ReleaseManifest.BuilderFile($"v0.0.{i}-rc.1", "linux-x64")), "");
+        Directory.SetLastWriteTimeUtc(Path.Combine(folder, "v0.1.0"), DateTime.UtcNow.AddDays(-1));
         var releases = await ServeAsync();
         var newest = await releases.ChannelsAsync(Versions.Channels);
         Assert.Null(releases.Unreachable);

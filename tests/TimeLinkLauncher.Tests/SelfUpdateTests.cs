@@ -54,6 +54,13 @@ public class SelfUpdateTests
         Assert.True(await SelfUpdate.SelfCheckAsync(good, "v0.2.0", timeout));
         Assert.False(await SelfUpdate.SelfCheckAsync(good, "v0.3.0", timeout));
         Assert.False(await SelfUpdate.SelfCheckAsync(Script("echo TimeLinkLauncher v0.2.0; exit 3"), "v0.2.0", timeout));
+
+        // One that never finishes fails at the timeout and is killed.
+        var pid = Path.Combine(dir, "pid");
+        Assert.False(await SelfUpdate.SelfCheckAsync(Script($"echo $$ > {pid}; exec sleep 30"), "v0.2.0", TimeSpan.FromSeconds(1)));
+        var proc = "/proc/" + File.ReadAllText(pid).Trim();
+        for (var waited = 0; Directory.Exists(proc) && waited < 100; waited++) await Task.Delay(50);
+        Assert.False(Directory.Exists(proc));
     }
 
     sealed class Registry : IUserRegistry

@@ -95,9 +95,10 @@ public sealed class SavesConfirmViewModel : ViewModelBase
             // Writes through to Op, so Run and the result screen read the same choice the checkbox
             // shows.
             Op.KeepSettings = value;
-            // Replaced's wording depends on whether option.sav is kept, so it must be raised
-            // together with the checkbox.
-            RaiseAll(nameof(KeepSettings), nameof(Replaced));
+            // Replaced's wording and the dry run's backup depend on whether option.sav is kept, so
+            // the review is read again and raised together with the checkbox.
+            Refresh();
+            RaiseAll(nameof(KeepSettings), nameof(Replaced), nameof(BackupLine));
         }
     }
 
