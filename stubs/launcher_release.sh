@@ -9,7 +9,7 @@ out="${2:-/tmp/timelink-releases}/$tag"
 here=$(cd "$(dirname "$0")" && pwd)
 stage=$(mktemp -d)
 trap 'rm -rf "$stage"' EXIT
-dotnet publish "$here/../002_TimeLinkLauncher" -c Release -r linux-x64 --self-contained -p:PublishSingleFile=true \
+dotnet publish "$here/../TimeLinkLauncher" -c Release -r linux-x64 --self-contained -p:PublishSingleFile=true \
   -p:IncludeNativeLibrariesForSelfExtract=true -p:TimeLinkTag="$tag" -o "$stage" >/dev/null
 mkdir -p "$out"
 cp "$stage/TimeLinkLauncher" "$out/timeLinkLauncher-$tag-x86_64.AppImage"

@@ -24,6 +24,6 @@ server=$!
 trap 'kill $server 2>/dev/null' EXIT
 for _ in $(seq 100); do grep -q '^export SSL_CERT_FILE' "$STATE/server.out" 2>/dev/null && break; sleep 0.1; done
 eval "$(grep '^export ' "$STATE/server.out")"
-dotnet build -v q "$here/../002_TimeLinkLauncher" >/dev/null
-app="$here/../002_TimeLinkLauncher/bin/Debug/net10.0/TimeLinkLauncher"
+dotnet build -v q "$here/../TimeLinkLauncher" >/dev/null
+app="$here/../TimeLinkLauncher/bin/Debug/net10.0/TimeLinkLauncher"
 if [ -n "${NO_XVFB:-}" ]; then "$app" "$@"; else xvfb-run -a -s "-screen 0 1280x800x24" "$app" "$@"; fi
