@@ -14,7 +14,7 @@ namespace TimeLinkLauncher.Views
             // Loads the XAML layout; controls exist only after this call.
             InitializeComponent();
             // Each build row comes from the code-built row template.
-            Rows.ItemTemplate = new FuncDataTemplate<BuildItemViewModel>((_, _) => (Control)XamlClosure_6.Build_1(null!));
+            Rows.ItemTemplate = new FuncDataTemplate<BuildItemViewModel>((_, _) => VersionRowTemplate.BuildRow(null!));
         }
     }
 }

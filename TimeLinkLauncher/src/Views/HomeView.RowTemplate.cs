@@ -14,10 +14,10 @@ namespace TimeLinkLauncher.Views;
 
 public sealed partial class HomeView : UserControl
 {
-    private partial class XamlClosure_6
+    private partial class VersionRowTemplate
     {
         // Row template for one installed version.
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static Control BuildRow(IServiceProvider serviceProvider)
         {
             var row = new Border();
             row.Classes.Add("vrow");
@@ -62,7 +62,7 @@ public sealed partial class HomeView : UserControl
             header.ColumnSpacing = 14;
             header.Margin = new Thickness(16, 13, 16, 13);
 
-            // The star and the ring share one 20-pixel cell; IsDefault and IsNotDefault must stay
+            // The star and the ring share one 20-pixel cell; IsDefault and ShowRing must stay
             // opposites or both or neither will show.
             var badge = new Panel();
             header.Children.Add(badge);
@@ -236,16 +236,16 @@ public sealed partial class HomeView : UserControl
             SetText(hintText, TextBlock.TextProperty, "Your default: the Play button starts this one", serviceProvider);
             hintText.VerticalAlignment = VerticalAlignment.Center;
 
-            var defaultActions = new StackPanel();
-            details.Children.Add(defaultActions);
-            defaultActions.Orientation = Orientation.Horizontal;
-            defaultActions.Spacing = 8;
-            BindPath(defaultActions, Visual.IsVisibleProperty, "ShowOtherActions");
+            var otherActions = new StackPanel();
+            details.Children.Add(otherActions);
+            otherActions.Orientation = Orientation.Horizontal;
+            otherActions.Spacing = 8;
+            BindPath(otherActions, Visual.IsVisibleProperty, "ShowOtherActions");
 
             // Play and Set as default are only offered through this panel, so they appear only
-            // when ShowDefaultActions is true.
-            defaultActions.Children.Add(CreateSmallButton("PlayCommand", "play", "Play this version", serviceProvider));
-            defaultActions.Children.Add(CreateSmallButton("SetDefaultCommand", "starLine", "Set as default", serviceProvider));
+            // when ShowOtherActions is true.
+            otherActions.Children.Add(CreateSmallButton("PlayCommand", "play", "Play this version", serviceProvider));
+            otherActions.Children.Add(CreateSmallButton("SetDefaultCommand", "starLine", "Set as default", serviceProvider));
 
             var tools = new StackPanel();
             details.Children.Add(tools);
