@@ -28,7 +28,7 @@ public sealed class BuildClock
             if (s.State == StageState.Running && Fraction(p, s) == 0) still[s.Id] = now;
             // A step is timed only once, and only if it was seen Running at some reading; one that
             // opened and closed between readings gets no time.
-            if (s.State is StageState.Done or StageState.Skipped && started.TryGetValue(s.Id, out var since2) && !taken.ContainsKey(s.Id)) taken[s.Id] = now - since2;
+            if (s.State is StageState.Done or StageState.Skipped && started.TryGetValue(s.Id, out var startedAt) && !taken.ContainsKey(s.Id)) taken[s.Id] = now - startedAt;
         }
     }
 
@@ -46,14 +46,14 @@ public sealed class BuildClock
     /// <summary>How this PC compares with the reference - finished steps' own seconds against what they were forecast. Until the measured steps are forecast at 30 seconds or more, the forecast stands.</summary>
     public double Pace(BuildProgress p)
     {
-        double mine = 0, fc = 0;
+        double mine = 0, forecast = 0;
         // Download, kept steps and untimed steps are left out, since their time says nothing about
         // this PC's speed.
         foreach (var s in p.Stages)
-            if (s.State == StageState.Done && s.Id != "download" && !s.Kept && taken.TryGetValue(s.Id, out var v)) { mine += v.TotalSeconds; fc += BuildForecast.Seconds(s.Id, threads); }
+            if (s.State == StageState.Done && s.Id != "download" && !s.Kept && taken.TryGetValue(s.Id, out var v)) { mine += v.TotalSeconds; forecast += BuildForecast.Seconds(s.Id, threads); }
         // Example: steps forecast at 200 seconds that took 300 give a pace of 1.5; the result
         // stays within 0.25 to 4.
-        return fc < 30 ? 1 : Math.Clamp(mine / fc, 0.25, 4);
+        return forecast < 30 ? 1 : Math.Clamp(mine / forecast, 0.25, 4);
     }
 
     /// <summary>Estimated seconds left on this PC, 0 once finished. Steps not yet started count their forecast scaled by <see cref="Pace"/>; a running step is estimated from the compiler's eta or from its own progress.</summary>
@@ -74,9 +74,9 @@ public sealed class BuildClock
             var own = s.Id == "compile" && p.Eta is { } e ? e - (last - since).TotalSeconds : 0;
             // For steps other than compile, time is measured from the last reading at 0%, so a
             // slow start does not count as progress.
-            var stopped = s.Id != "compile" && still.TryGetValue(s.Id, out var at) ? (last - at).TotalSeconds : ran;
+            var progressing = s.Id != "compile" && still.TryGetValue(s.Id, out var at) ? (last - at).TotalSeconds : ran;
             if (own > 0) left += own;                                              // the compiler's own reading
-            else if (fraction >= .10 && stopped >= 10) left += stopped / fraction * (1 - fraction); // extrapolate from what it has actually done
+            else if (fraction >= .10 && progressing >= 10) left += progressing / fraction * (1 - fraction); // extrapolate from what it has actually done
             else if (s.Id == "compile" && p.Eta is not null) left += total * .10;                 // the compiler's eta has run out
             else left += Math.Max(total - ran, total * .10);                       // too early to tell; the forecast stands
         }

@@ -1,13 +1,13 @@
 namespace TimeLinkLauncher.Core;
 
-/// <summary>How long each step of make-game.bat takes on the reference machine, in seconds.</summary>
+/// <summary>How long each step of make_game.py takes on the reference machine, in seconds.</summary>
 public static class BuildForecast
 {
     /// <summary>The thread count every number below was timed at.</summary>
     public const int ReferenceThreads = 24;
 
     /// <summary>Seconds per step at the reference thread count, and whether the step scales with threads.</summary>
-    static readonly Dictionary<string, (double Second, bool Threads)> Reference = new()
+    static readonly Dictionary<string, (double Second, bool ScalesWithThreads)> Reference = new()
     {
         ["download"] = (10, false),
         ["read"] = (76, false),
@@ -24,7 +24,7 @@ public static class BuildForecast
         if (!Reference.TryGetValue(stage, out var p)) return 0;
         // Threads are clamped to 1..256. Example: 12 threads gives compile 305 × (24/12)^0.85,
         // about 549 seconds; 48 threads about 169.
-        return p.Threads ? p.Second * Math.Pow((double)ReferenceThreads / Math.Clamp(threads, 1, 256), 0.85) : p.Second;
+        return p.ScalesWithThreads ? p.Second * Math.Pow((double)ReferenceThreads / Math.Clamp(threads, 1, 256), 0.85) : p.Second;
     }
 
     /// <summary>What a whole build is predicted to take at this thread count.</summary>

@@ -1,6 +1,6 @@
 namespace TimeLinkLauncher.Core;
 
-/// <summary>One step of make-game.bat and the share of the bar it owns.</summary>
+/// <summary>One step of make_game.py and the share of the bar it owns.</summary>
 public sealed class BuildStage
 {
     public string Id { get; }
@@ -46,17 +46,17 @@ public sealed class BuildProgress
 
     /// <param name="update">The folder already holds the game files; the read step reads those and counts as kept.</param>
     /// <param name="threads">How many threads the build tools will run; sizes each step's forecast.</param>
-    public BuildProgress(bool download, bool shaders, bool update = false, int threads = 24)
+    public BuildProgress(bool download, bool shaders, bool update = false, int threads = BuildForecast.ReferenceThreads)
     {
         // Each step owns a share of the bar in proportion to its forecast seconds; a step the run does not do owns none.
-        var lift = Titles.Where(t => (download || t.Id != "download") && (shaders || t.Id != "shaders")).ToList();
+        var included = Titles.Where(t => (download || t.Id != "download") && (shaders || t.Id != "shaders")).ToList();
         // The shares sum to 1 across the included steps. Example with 24 threads and neither
         // download nor shaders: 76+57+305+66 = 504 seconds, so compile owns 305/504, about 0.605
         // of the bar.
-        var whole = lift.Sum(t => BuildForecast.Seconds(t.Id, threads));
+        var whole = included.Sum(t => BuildForecast.Seconds(t.Id, threads));
         var from = 0.0;
         stages = [];
-        foreach (var (id, title) in lift)
+        foreach (var (id, title) in included)
         {
             var size = BuildForecast.Seconds(id, threads) / whole;
             // An update run renames the read step and marks it kept from the start, so its time

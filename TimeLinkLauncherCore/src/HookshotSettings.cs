@@ -145,10 +145,10 @@ public static class HookshotSettings
 
         if (!dryRun)
         {
-            var running2 = (running ?? (() => Saves.Running(Platforms.Current)))();
-            if (running2 is { Count: > 0 })
-                throw new SaveFailure("Close " + string.Join(" and ", running2) + " before importing settings.",
-                    SaveRefusal.Running, running2);
+            var runningPrograms = (running ?? (() => Saves.Running(Platforms.Current)))();
+            if (runningPrograms is { Count: > 0 })
+                throw new SaveFailure("Close " + string.Join(" and ", runningPrograms) + " before importing settings.",
+                    SaveRefusal.Running, runningPrograms);
         }
 
         backupRoot = Folder(backupRoot, false);

@@ -78,10 +78,9 @@ public sealed class InstanceLock : IDisposable
         try
         {
             var path = Path.Combine(root, PokeName);
-            var ts = DateTimeOffset.UtcNow;
             // The atomic write lets the watcher see a whole timestamp; a changing value makes each
             // poke a real change.
-            AtomicFile.Write(path, FormattableString.Invariant($"{ts:O}"));
+            AtomicFile.Write(path, FormattableString.Invariant($"{DateTimeOffset.UtcNow:O}"));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

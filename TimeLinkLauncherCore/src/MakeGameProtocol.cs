@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace TimeLinkLauncher.Core;
 
-/// <summary>What make-game.bat announces while it works. Announced lines start with "@@" followed by the kind of line and its arguments; everything else is ordinary tool output and is returned as <see cref="MakeGameLine.Plain"/>, except the note that the shaders were not prepared.</summary>
+/// <summary>What make_game.py announces while it works. Announced lines start with "@@" followed by the kind of line and its arguments; everything else is ordinary tool output and is returned as <see cref="MakeGameLine.Plain"/>, except the note that the shaders were not prepared.</summary>
 public static class MakeGameProtocol
 {
     public static MakeGameLine Parse(string line)
@@ -21,13 +21,13 @@ public static class MakeGameProtocol
         // The kind is everything between "@@" and the first space; a line with no space has the
         // kind alone and empty arguments.
         var space = line.IndexOf(' ');
-        var stage = space < 0 ? line[2..] : line[2..space];
+        var kind = space < 0 ? line[2..] : line[2..space];
         var args = space < 0 ? "" : line[(space + 1)..];
         // Splitting on single spaces means two spaces in a row give an empty field, so a numeric
         // kind with one then fails its count or parse check and comes back as Plain.
         var f = args.Split(' ');
 
-        switch (stage)
+        switch (kind)
         {
             case "stage" when f[0].Length > 0:
                 // The title is cut from the raw arguments rather than joined from the fields, so
@@ -39,12 +39,12 @@ public static class MakeGameProtocol
             // failing.
             case "plan" when f.Length == 2 && Whole(f[0], out var changed) && Whole(f[1], out var total):
                 return new MakeGameLine.Plan((int)changed, (int)total);
-            case "file" when f.Length == 3 && Number(f[1], out var index):
-                return new MakeGameLine.File(f[0], index, f[2]);
+            case "file" when f.Length == 3 && Number(f[1], out var seconds):
+                return new MakeGameLine.File(f[0], seconds, f[2]);
             case "eta" when f.Length == 1 && Number(f[0], out var seconds):
                 return new MakeGameLine.Eta(seconds);
-            case "times" when f.Length == 3 && Whole(f[0], out var read) && Whole(f[1], out var built) && Whole(f[2], out var ready):
-                return new MakeGameLine.Times(read, built, ready);
+            case "times" when f.Length == 3 && Whole(f[0], out var total) && Whole(f[1], out var compile) && Whole(f[2], out var previous):
+                return new MakeGameLine.Times(total, compile, previous);
             // Only "ok" or "bad" make a Check; any other first word falls through to Plain.
             case "check" when f[0] is "ok" or "bad":
                 return new MakeGameLine.Check(f[0] == "ok", f.Length > 1 ? args[(f[0].Length + 1)..] : "");

@@ -13,11 +13,11 @@ public sealed record Product(
     public string Api => Server + "/repos/" + Repo;
 
     public static readonly Product TimeLink = new("timeLink", "timeLink",
-                                                  "CydeVan/timeLink", 0);
+                                                  "CydeVan/timeLink", Versions.FirstMajor);
     /// <summary>
     /// WHY: both products share one repository, so Name is what tells them apart.
     /// </summary>
     public static readonly Product Launcher = new("launcher", "timeLink Launcher",
                                                   "CydeVan/timeLink",
-                                                  FirstMajor: 0);
+                                                  FirstMajor: Versions.LauncherFirstMajor);
 }

@@ -162,7 +162,7 @@ public static class ReleaseManifest
         {
             // The launcher's manifest fills only the launcher map; tools and builder stay empty.
             return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Page,
-                Launchers(LauncherKeys, p => LauncherFile(r.Tag, p), assets, sums), none, none);
+                FilesByKey(LauncherKeys, p => LauncherFile(r.Tag, p), assets, sums), none, none);
         }
 
         var tools = new Dictionary<string, FileRef>(StringComparer.Ordinal);
@@ -173,7 +173,7 @@ public static class ReleaseManifest
             tools["windows-x64"] = new FileRef(locked.Url, lockHash, locked.Size);
         }
         return new ReleaseInfo(product.Name, r.Tag, r.Commit, r.Published, r.Page,
-            none, tools, Launchers(null, p => BuilderFile(r.Tag, p), assets, sums));
+            none, tools, FilesByKey(null, p => BuilderFile(r.Tag, p), assets, sums));
     }
 
     /// <summary>A release file, its size and SHA-256 checked against what the
@@ -222,7 +222,7 @@ public static class ReleaseManifest
     public static readonly IReadOnlyList<string> LauncherKeys =
         new[] { "windows-x64", WindowsPortable, "linux-x64" };
 
-    private static Dictionary<string, FileRef> Launchers(
+    private static Dictionary<string, FileRef> FilesByKey(
         IEnumerable<string>? keys, Func<string, string> name,
         Dictionary<string, (string Name, string Url, long Size)> assets,
         IReadOnlyDictionary<string, string> sums)

@@ -214,10 +214,10 @@ public sealed class Releases(IFetcher fetcher, Platform platform, IReadOnlyList<
         }
         // The bytes exactly as GitHub sent them — the signature is over the
         // file, not over anything parsed out of it.
-        var sumBytes = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sumsAsset.Url, (long)1 << 20, cancel)
+        var sumBytes = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sumsAsset.Url, SignedSums.MaxBytes, cancel)
             .ConfigureAwait(false);
         // The signature is capped at 4096 bytes and decoded as ASCII text before verification.
-        var sign = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sigAsset.Url, (long)4096, cancel)
+        var sign = await ReleaseManifest.FetchUncheckedAsync(Fetcher, sigAsset.Url, 4096, cancel)
             .ConfigureAwait(false);
         // SignedSums.Open must succeed before Build runs, so no file is offered unless the sums
         // verify against the trusted keys.
@@ -255,7 +255,7 @@ public sealed class Releases(IFetcher fetcher, Platform platform, IReadOnlyList<
         // The builder ZIP goes first, unpacked at the root, followed by the tools the lock lists.
         var parts = new List<Part> { new(zip.Sha256, zip.Size, ".", Url: zip.Url) };
         parts.AddRange(ToolsLock.Parse(Encoding.UTF8.GetString(bytes), "windows-x64"));
-        return new PartsList(ListKind.Setup, tag, parts, "timeLinkBuilder/timeLinkBuilder.exe");
+        return new PartsList(ListKind.Setup, tag, parts, ToolsLock.Run);
     }
 
     /// <summary>The builder file a release offers for this platform.</summary>

@@ -140,7 +140,7 @@ internal static class VulkanRequirements
     public static IReadOnlyList<GpuRequirement>? Read()
     {
         var library = nint.Zero;
-        nint instance = nint.Zero, devices = nint.Zero, buffer = nint.Zero, application = nint.Zero;
+        nint instance = nint.Zero, block = nint.Zero, handles = nint.Zero, application = nint.Zero;
         Destroy? destroy = null;
         try
         {
@@ -163,13 +163,13 @@ internal static class VulkanRequirements
             // Success with the application info is taken as the sign that the newer API path
             // works; on failure the instance is retried without it, and then mesh support stays
             // unknown.
-            var v13 = create(ref info, nint.Zero, out instance) == 0;
-            if (!v13)
+            var v11 = create(ref info, nint.Zero, out instance) == 0;
+            if (!v11)
             {
                 info.Application = nint.Zero;
                 if (create(ref info, nint.Zero, out instance) != 0) return null;
             }
-            var features = v13 ? load<GetProc>("vkGetInstanceProcAddr").Invoke(instance,
+            var features = v11 ? load<GetProc>("vkGetInstanceProcAddr").Invoke(instance,
                 "vkGetPhysicalDeviceFeatures2") : nint.Zero;
             var features2 = features == nint.Zero ? null
                 : Marshal.GetDelegateForFunctionPointer<Properties>(features);
@@ -177,18 +177,18 @@ internal static class VulkanRequirements
             // More than 64 devices is treated as a bad answer, which bounds the pointer buffer
             // allocated below.
             if (enumerate(instance, ref count, nint.Zero) != 0 || count > 64) return null;
-            buffer = Marshal.AllocHGlobal((int)count * nint.Size);
+            handles = Marshal.AllocHGlobal((int)count * nint.Size);
             // The second call can return a smaller count, and the loop uses that updated value.
-            if (enumerate(instance, ref count, buffer) != 0) return null;
-            devices = Marshal.AllocHGlobal(4096);
+            if (enumerate(instance, ref count, handles) != 0) return null;
+            block = Marshal.AllocHGlobal(4096);
             var result = new List<GpuRequirement>();
             for (var i = 0; i < count; i++)
             {
-                var device = Marshal.ReadIntPtr(buffer, i * nint.Size);
-                properties(device, devices);
-                var version = (uint)Marshal.ReadInt32(devices);
-                var driver = (uint)Marshal.ReadInt32(devices, 4);
-                var type = Marshal.ReadInt32(devices, 16);
+                var device = Marshal.ReadIntPtr(handles, i * nint.Size);
+                properties(device, block);
+                var version = (uint)Marshal.ReadInt32(block);
+                var driver = (uint)Marshal.ReadInt32(block, 4);
+                var type = Marshal.ReadInt32(block, 16);
                 // Type 4 is the CPU device type.
                 if (type == 4) continue; // CPU/software adapters are not useful launch checks
                 var kind = type switch
@@ -197,32 +197,32 @@ internal static class VulkanRequirements
                     2 => GpuKind.Discrete,
                     _ => GpuKind.Other
                 };
-                memory(device, devices);
-                var heapCount = (uint)Marshal.ReadInt32(devices, 260);
+                memory(device, block);
+                var heapCount = (uint)Marshal.ReadInt32(block, 260);
                 ulong bytes = 0;
                 // Only heaps with the device-local flag (bit 0) are counted, and the largest one
                 // is taken rather than a sum; the heap count is capped at 16, the array size, so a
                 // bad count cannot read past the struct.
                 for (var h = 0; h < Math.Min(heapCount, 16); h++)
-                    if ((Marshal.ReadInt32(devices, 264 + h * 16 + 8) & 0x1) != 0)
-                        bytes = Math.Max(bytes, (ulong)Marshal.ReadInt64(devices, 264 + h * 16));
+                    if ((Marshal.ReadInt32(block, 264 + h * 16 + 8) & 0x1) != 0)
+                        bytes = Math.Max(bytes, (ulong)Marshal.ReadInt64(block, 264 + h * 16));
                 bool? mesh = null;
                 if (features2 is not null)
                 {
-                    // The buffer is zeroed first because it still holds the memory properties, and
+                    // The block is zeroed first because it still holds the memory properties, and
                     // the feature query only fills fields; stale bytes would read as enabled
                     // features.
-                    Marshal.Copy(new byte[1024], 0, devices, 1024);
-                    Marshal.WriteInt32(devices, 1000059000); // VK_STRUCTURE_TYPE_PHYSICAL_DEVICE_FEATURES_2
+                    Marshal.Copy(new byte[1024], 0, block, 1024);
+                    Marshal.WriteInt32(block, 1000059000); // VK_STRUCTURE_TYPE_PHYSICAL_DEVICE_FEATURES_2
                     // The mesh-shader feature struct lives in the same 4096-byte block at offset
                     // 512, chained through pNext, so no second allocation is needed.
-                    Marshal.WriteIntPtr(devices, 8, devices + 512); // pNext feature chain
-                    Marshal.WriteInt32(devices, 512, 1000328000); // mesh features
-                    features2(device, devices);
+                    Marshal.WriteIntPtr(block, 8, block + 512); // pNext feature chain
+                    Marshal.WriteInt32(block, 512, 1000328000); // mesh features
+                    features2(device, block);
                     // Both the task-shader and mesh-shader flags must be set for mesh support to
                     // count as available.
-                    mesh = Marshal.ReadInt32(devices, 528) != 0
-                        && Marshal.ReadInt32(devices, 532) != 0;
+                    mesh = Marshal.ReadInt32(block, 528) != 0
+                        && Marshal.ReadInt32(block, 532) != 0;
                 }
                 // 4206592 is the packed API version 1.3.0, compared against the device's reported
                 // apiVersion.
@@ -235,8 +235,8 @@ internal static class VulkanRequirements
         finally
         {
             if (application != nint.Zero) Marshal.FreeHGlobal(application);
-            if (devices != nint.Zero) Marshal.FreeHGlobal(devices);
-            if (buffer != nint.Zero) Marshal.FreeHGlobal(buffer);
+            if (block != nint.Zero) Marshal.FreeHGlobal(block);
+            if (handles != nint.Zero) Marshal.FreeHGlobal(handles);
             // The instance is destroyed before the library is freed, because destroy points into
             // that library.
             if (instance != nint.Zero && destroy is not null) destroy(instance, nint.Zero);

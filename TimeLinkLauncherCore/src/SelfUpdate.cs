@@ -117,18 +117,18 @@ public static class SelfUpdate
 
     /// <summary>
     /// Put back what a launcher that was cut short had set aside: its predecessor, when the swap happened between the two moves that set it aside
-    /// and check it — a kill a writer's fsync can otherwise outwait (Q-0 27) — and whatever staging never reached. Returns what to tell the player, or
+    /// and check it — a kill a writer's fsync can otherwise outwait — and whatever staging never reached. Returns what to tell the player, or
     /// nothing. Restore before cleanup, so a kill between the two never leaves this path empty.
     /// </summary>
     public static string? Recover(string current)
     {
         string? told = null;
-        var set = Backup(current);
+        var aside = Backup(current);
         // Only when the launcher's own path is empty is the backup moved back; with a launcher
         // present the backup stays as the predecessor rollback reaches for.
-        if (!File.Exists(current) && File.Exists(set))
+        if (!File.Exists(current) && File.Exists(aside))
         {
-            File.Move(set, current);
+            File.Move(aside, current);
             told = "The last update of the launcher was cut short; the launcher before it is back as " + Path.GetFileName(current) + ".";
         }
 
@@ -166,7 +166,7 @@ public static class SelfUpdate
     {
         var staged = Staged(current);
         // The full name, not a renamed stem: "a.old" and "a.AppImage.part" would land on one file and
-        // the second writer would wait, forever, on a lock only the dead first one could release (Q-0 27).
+        // the second writer would wait, forever, on a lock only the dead first one could release.
         // A portable launcher releases as a zip: the archive is downloaded and checked whole, and the
         // executable unpacked out of it beside the exe of the application that is running.
         var part = staged + (zipEntry is null ? ".part" : ".zip.part");
@@ -281,7 +281,7 @@ public static class SelfUpdate
 
     /// <summary>
     /// Replace the launcher with the file staged beside it, keeping the one this file is replacing where it can be found: from back to back moving
-    /// staged to current leaves a momentary in which nothing at this path is a launcher at all, where presence is what running is (Q-0 02); and the
+    /// staged to current leaves a momentary in which nothing at this path is a launcher at all, where presence is what running is; and the
     /// previous launcher is what the player reaches for when the new one is the problem.
     /// </summary>
     /// <param name="platform">Which rename the replace needs: on Linux the old file is copied aside instead of moved, because

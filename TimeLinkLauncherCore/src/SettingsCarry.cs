@@ -103,10 +103,10 @@ public static class SettingsCarry
         if (!readable || own != null && HasSettings(own)) return null;
 
         // The player's own folder first, so it wins a tie.
-        var folders = (userFolder is null ? (IEnumerable<string>)new string[] { } : new[] { userFolder })
+        var files = (userFolder is null ? new string[] { } : new[] { userFolder })
             .Concat(others).Select(f => Path.Combine(f, FileName)).Where(p => !Same(p, target)).ToList();
         (string From, string Text, DateTime When)? newest = null;
-        foreach (var from in folders)
+        foreach (var from in files)
         {
             var text = Read(from, out _);
             if (text is null || !HasSettings(text)) continue;

@@ -36,7 +36,7 @@ public static class Shortcuts
     /// The freedesktop value-quoting some command lines are stored with: argv[0] first, one level of quoting, and a path or
     /// a word with a space in it inside quotes. Backslash, double quote, dollar and backtick are escaped, each with its own
     /// backslash, because the same text's second reading — the desktop's own, after its word-splitting — is one level away
-    /// from this one. A space in the path is the bug the old desktop shortcut had (Q-0021); a second level is the next one.
+    /// from this one. A space in the path is the bug the old desktop shortcut had; a second level is the next one.
     /// </summary>
     public static string Quote(string arg)
     {
@@ -115,7 +115,7 @@ public static class Shortcuts
 
     /// <summary>
     /// Hand the application menu this launcher, with its icon beside it. The entry names the launcher exactly where it is now,
-    /// so a later release's download beside it moves what the menu launches without touching the entry (Q-0 023).
+    /// so a later release's download beside it moves what the menu launches without touching the entry.
     /// </summary>
     public static void AddLauncherToMenu(string appImage, byte[] png, Func<string, string?>? getenv = null)
     {

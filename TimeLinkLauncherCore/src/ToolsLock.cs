@@ -95,8 +95,8 @@ namespace TimeLinkLauncher.Core
                     // The part is filed under the folder of dest and relocated to its last
                     // segment. For example, dest "bin/tool.exe" gives Dest "bin" and To
                     // "tool.exe", while dest "tool.exe" with no slash gives Dest ".".
-                    var against = dest[(cut + 1)..];
-                    rows.Add(new Part(sha, size, folder, from, against, f[8], mirrors));
+                    var to = dest[(cut + 1)..];
+                    rows.Add(new Part(sha, size, folder, from, to, f[8], mirrors));
                 }
             }
             return rows;
