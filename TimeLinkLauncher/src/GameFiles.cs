@@ -18,7 +18,7 @@ public static class GameFiles
     public static IReadOnlyList<(string Folder, string Where, int Depth)> Places(Platform platform)
     {
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var places = new List<(string, string, int)>
+        var places = new List<(string Folder, string Where, int Depth)>
         {
             (Path.Combine(home, "Downloads"), "Downloads", 2),
             (Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Desktop", 2),
@@ -32,7 +32,7 @@ public static class GameFiles
                     places.Add((d.Name, d.Name, 0));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        return places.Where(p => Directory.Exists(p.Item1)).ToList();
+        return places.Where(p => Directory.Exists(p.Folder)).ToList();
     }
 
     /// <summary>Every game file in the places, the place itself included.</summary>

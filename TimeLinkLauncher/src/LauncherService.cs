@@ -161,9 +161,8 @@ public sealed class LauncherService
         // Every channel, in one pass, so their requests are paced together. A channel that did
         // not answer keeps what it had.
         bool any = false;
-        foreach (KeyValuePair<string, ReleaseInfo?> found in await Releases.ChannelsAsync(Versions.Channels, cancel))
+        foreach ((string channel, ReleaseInfo? info) in await Releases.ChannelsAsync(Versions.Channels, cancel))
         {
-            (string channel, ReleaseInfo? info) = found;
             // A channel that gave no answer is skipped rather than cleared, so a failed request
             // never erases a newest version that an earlier check found; the result is true only
             // when at least one channel answered.
@@ -224,7 +223,7 @@ public sealed class LauncherService
         }
 
         // The portable file is wrapped: it must be found inside the downloaded zip by name.
-        string? entry = layout.UpdateKey == "windows-x64-portable"
+        string? entry = layout.UpdateKey == ReleaseManifest.WindowsPortable
             ? "timeLinkLauncher.exe"
             : null;
 
@@ -307,12 +306,12 @@ public sealed class LauncherService
         }
 
         // The shared game settings are carried into this folder before it starts.
-        string? saidWall = CarrySettings(folder);
-        if (saidWall is not null)
+        string? saidSettings = CarrySettings(folder);
+        if (saidSettings is not null)
         {
             // Both messages are joined with a space so the caller can show a single line, for
             // example a gathering note followed by the settings note.
-            saidSaves = saidSaves is null ? saidWall : saidSaves + " " + saidWall;
+            saidSaves = saidSaves is null ? saidSettings : saidSaves + " " + saidSettings;
         }
 
         using Process? _ = Process.Start(GamePlay.StartInfo(folder, Platform, null, saves));
@@ -349,9 +348,9 @@ public sealed class LauncherService
         string? user = GamePlay.UserFolder(SaveEnv, folder);
         // The user folder's file wins only when it already exists; otherwise the copy inside the
         // build folder is the one reported, even if that file does not exist yet either.
-        return user != null && File.Exists(Path.Combine(user, "timeLink_options.ini"))
-            ? Path.Combine(user, "timeLink_options.ini")
-            : Path.Combine(folder, "timeLink_options.ini");
+        return user != null && File.Exists(Path.Combine(user, SettingsCarry.FileName))
+            ? Path.Combine(user, SettingsCarry.FileName)
+            : Path.Combine(folder, SettingsCarry.FileName);
     }
 
     /// <summary>Every folder that could hold a build: the builds folder's games, the registered ones.</summary>

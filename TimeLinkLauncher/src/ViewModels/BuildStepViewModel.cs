@@ -212,8 +212,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
 
     public void Line(string line)
     {
-        var parsed = progress.Feed(line);
-        switch (parsed)
+        switch (progress.Feed(line))
         {
             case MakeGameLine.Plain p: log.Add(p.Text); break;
             case MakeGameLine.Stage s: log.Add($"[{Names.GetValueOrDefault(s.Id, s.Id)}] {s.Text}"); break;
@@ -272,7 +271,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                 case StageState.Done:
                     row.State = "done";
                     row.Detail = stage.Note ?? Tr.T("Done");
-                    row.Time = stageTime is { } t ? Durations.Clock(t) : "";
+                    row.Time = stageTime is { } spent ? Durations.Clock(spent) : "";
                     row.TimeFaint = "";
                     break;
                 case StageState.Running:
@@ -282,8 +281,8 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                     // weight shows 0% instead of dividing by zero.
                     double inStage = stage.Weight > 0 ? Math.Clamp((progress.Overall - stage.Start) / stage.Weight, 0, 1) : 0;
                     row.Detail = stage.Note ?? (stage.Id == "finish" ? Tr.T("Writing the game folder") : $"{(int)(inStage * 100)}%");
-                    row.Time = stageTime is { } t2 ? Durations.Clock(t2) : "";
-                    row.TimeFaint = clock.Estimate(progress, stage) is { } s ? " / " + Durations.Roughly(s) : "";
+                    row.Time = stageTime is { } soFar ? Durations.Clock(soFar) : "";
+                    row.TimeFaint = clock.Estimate(progress, stage) is { } expected ? " / " + Durations.Roughly(expected) : "";
                     break;
                 case StageState.Skipped:
                     row.State = "skip";
@@ -297,7 +296,7 @@ public sealed class BuildStepViewModel : ViewModelBase, IWizardPage
                     row.State = progress.Error != null && progress.Current == stage.Id ? "fail" : "wait";
                     row.Detail = "";
                     row.Time = "";
-                    row.TimeFaint = clock.Estimate(progress, stage) is { } s2 ? Durations.Roughly(s2) : "";
+                    row.TimeFaint = clock.Estimate(progress, stage) is { } forecast ? Durations.Roughly(forecast) : "";
                     break;
             }
         }

@@ -309,8 +309,7 @@ public sealed partial class FilesStepViewModel : ViewModelBase, IWizardPage
                 if (next is null) break;
                 var command = MakeGameCommand.ForCheck(
                     tools, next.File.Source, Service.Platform, Service.Home, LauncherService.LauncherPath, Service.Work);
-                var result = await Task.Run(() => MakeGameRun.CheckAsync(command, token), token);
-                next.Check = result;
+                next.Check = await Task.Run(() => MakeGameRun.CheckAsync(command, token), token);
                 // A picked file that fails its check is unpicked, so Next cannot stay enabled on
                 // an unsupported dump.
                 if (ReferenceEquals(picked, next) && !next.Ok) Picked = null; // no longer eligible

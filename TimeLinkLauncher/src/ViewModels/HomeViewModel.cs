@@ -133,10 +133,10 @@ public sealed class HomeViewModel : ViewModelBase
             // Builds not yet measured are left out of the total; while it is still 0 the footer
             // shows only the count and folder.
             long bytes = Builds.Where(b => b.Entry.Bytes.HasValue).Sum(b => b.Entry.Bytes!.Value);
-            string timelinks = ShownPath.Of(Service.BuildsFolder);
+            string buildsFolder = ShownPath.Of(Service.BuildsFolder);
             return bytes > 0
-                ? Tr.P(count, "1 version uses {1} in {2}.", "{0} versions use {1} in {2}.", Durations.Size(bytes), timelinks)
-                : Tr.P(count, "1 version in {1}.", "{0} versions in {1}.", timelinks);
+                ? Tr.P(count, "1 version uses {1} in {2}.", "{0} versions use {1} in {2}.", Durations.Size(bytes), buildsFolder)
+                : Tr.P(count, "1 version in {1}.", "{0} versions in {1}.", buildsFolder);
         }
     }
 
@@ -186,7 +186,7 @@ public sealed class HomeViewModel : ViewModelBase
     {
         // Rows are rebuilt from scratch, so the open row is remembered by build id and restored
         // below; a build that disappears simply leaves nothing selected.
-        string? which = Builds.FirstOrDefault(b => b.IsSelected)?.Entry.Id;
+        string? selectedId = Builds.FirstOrDefault(b => b.IsSelected)?.Entry.Id;
         Builds.Clear();
         var saves = Service.SaveSlots();
         foreach (var entry in Service.Registry.Builds)
@@ -194,7 +194,7 @@ public sealed class HomeViewModel : ViewModelBase
             // The delete state comes from the set, not the old rows, so a row stays greyed out
             // across every rebuild until Deleting(..., false) is called.
             var row = new BuildItemViewModel(this, entry, Service.IsBuilt(entry), Service.UpdateFor(entry), saves, deleting.Contains(entry.Id));
-            row.IsSelected = entry.Id == which;
+            row.IsSelected = entry.Id == selectedId;
             row.IsFirst = Builds.Count == 0;
             Builds.Add(row);
         }
@@ -312,7 +312,7 @@ public sealed class HomeViewModel : ViewModelBase
         {
             // A returned message is shown and the rows rebuilt, but the start toast is still shown
             // after it.
-            if (Service.Play(b.Entry) is { } mismatch) { Notice = mismatch; Refresh(); }
+            if (Service.Play(b.Entry) is { } said) { Notice = said; Refresh(); }
             Main.ShowToast(Tr.F("Starting timeLink, {0}…", b.Version));
         }
         catch (Exception e) when (e is System.ComponentModel.Win32Exception or IOException or InvalidOperationException)

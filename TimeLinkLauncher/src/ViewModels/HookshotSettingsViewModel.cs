@@ -1,8 +1,6 @@
 using System.IO;
 using TimeLinkLauncher.Core;
 
-using Rows = System.Collections.Generic.IReadOnlyList<string>;
-
 namespace TimeLinkLauncher.ViewModels;
 
 /// <summary>
@@ -20,7 +18,7 @@ public sealed class HookshotSettingsViewModel : ViewModelBase
 
     // More than one place it was found, in which case where they came from is the question to ask.
     private readonly bool severalSources;
-    private Rows files = [];
+    private IReadOnlyList<string> files = [];
     // The preview's time, which names the backup the import then writes.
     private DateTime reviewed;
 

@@ -164,9 +164,9 @@ public sealed class SettingsStepViewModel : ViewModelBase, IWizardPage
         // An empty, missing or existing game folder is used as it stands. Any other folder gets a
         // subfolder for this version, skipping folders that belong to other builds. The build this
         // job replaces does not count as taken.
-        var change = !Directory.Exists(chosen) || !Directory.EnumerateFileSystemEntries(chosen).Any() || GameFolder.IsGameFolder(chosen, Main.Platform)
+        var installDir = !Directory.Exists(chosen) || !Directory.EnumerateFileSystemEntries(chosen).Any() || GameFolder.IsGameFolder(chosen, Main.Platform)
             ? chosen : LauncherSettings.FolderFor(chosen, Job.Version, p => Job.Service.Registry.FindByFolder(p) is { } b && b.Id != Job.Replaces?.Id);
-        Job.InstallDir = change;
+        Job.InstallDir = installDir;
         RaiseAll(nameof(InstallDir), nameof(InstallDirFull));
         Measure();
     }

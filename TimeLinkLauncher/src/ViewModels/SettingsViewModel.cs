@@ -87,7 +87,7 @@ public sealed class SettingsViewModel : ViewModelBase
     {
         get
         {
-            string my = Tr.T("The channel the launcher updates itself from. Its releases are its own, apart from timeLink's.");
+            string channelLine = Tr.T("The channel the launcher updates itself from. Its releases are its own, apart from timeLink's.");
             string how = Program.Layout.Kind switch
             {
                 LauncherKind.Installed => Tr.F("Installed for you in {0}; uninstall it from Apps & features.",
@@ -97,7 +97,7 @@ public sealed class SettingsViewModel : ViewModelBase
                 _ => "",
             };
             // For any other layout the second sentence is empty.
-            return Tr.Sentences(my, how);
+            return Tr.Sentences(channelLine, how);
         }
     }
 
